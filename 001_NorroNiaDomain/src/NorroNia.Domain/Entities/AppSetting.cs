@@ -1,0 +1,7 @@
+namespace NorroNia.Domain.Entities;
+
+public class AppSetting
+{
+    public string Key { get; set; } = "";
+    public string Value { get; set; } = "";
+}
