@@ -7,7 +7,7 @@ public class ClinicalAnalysis
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid PatientId { get; set; }
     public Patient? Patient { get; set; }
-    public Guid ScanId { get; set; }
+    public Guid? ScanId { get; set; }
     public ScanRecord? Scan { get; set; }
 
     public double FootLengthMm { get; set; }

@@ -64,8 +64,7 @@ public static class ClinicDbContextFactory
             }
             using (var export = source.CreateCommand())
             {
-                export.CommandText = $"ATTACH DATABASE '{encryptedPath.Replace("'", "''")}' AS cifrada KEY '{_key}';"
-                                     + "SELECT sqlcipher_export('cifrada');DETACH DATABASE cifrada;";
+                export.CommandText = $"VACUUM INTO '{(new Uri(encryptedPath).AbsoluteUri + "?key=" + _key).Replace("'", "''")}';";
                 export.ExecuteNonQuery();
             }
         }
