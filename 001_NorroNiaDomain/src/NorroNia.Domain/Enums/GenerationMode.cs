@@ -9,5 +9,6 @@ public enum GenerationMode
     Pediatric,
     ReplicaTemplate,
     ImportedTemplate,
-    HybridTemplate
+    HybridTemplate,
+    InsoleMolds
 }

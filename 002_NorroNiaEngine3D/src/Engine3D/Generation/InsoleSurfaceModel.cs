@@ -1,5 +1,4 @@
 using NorroNia.Domain.ValueObjects;
-using NorroNia.Engine3D.Math;
 using NorroNia.Engine3D.Processing;
 
 namespace NorroNia.Engine3D.Generation;
@@ -256,14 +255,14 @@ public sealed class InsoleSurfaceModel
             var height = patch.Element.HeightMm;
             switch (patch.Element.Type)
             {
-                case InsoleElementType.Dome:
+                case InsoleElementType.MetatarsalPad:
                     {
                         var distance = ax * ax + ay * ay;
                         if (distance < 1.0)
                             topZ += height * (1.0 - distance) * (1.0 - distance);
                         break;
                     }
-                case InsoleElementType.Neuroma:
+                case InsoleElementType.RetrocapitalBar:
                     {
                         if (System.Math.Abs(ax) < 1.0)
                         {
@@ -273,33 +272,33 @@ public sealed class InsoleSurfaceModel
                         }
                         break;
                     }
-                case InsoleElementType.Funda:
+                case InsoleElementType.HeelLift:
                     {
                         var apexTravel = System.Math.Clamp(patch.Element.T, 0.15, 0.8);
                         topZ += height * (1.0 - InsoleMath.SmoothRange(apexTravel - 0.12, apexTravel, t));
                         break;
                     }
-                case InsoleElementType.Mortaja:
+                case InsoleElementType.Relief:
                     {
                         var distance = System.Math.Sqrt(ax * ax + ay * ay);
                         padAdditive = System.Math.Max(padAdditive, height * (1.0 - InsoleMath.SmoothRange(0.65, 1.0, distance)));
                         break;
                     }
-                case InsoleElementType.Contrafuerte:
+                case InsoleElementType.AntiValgusBar:
                     {
                         var span = 1.0 - InsoleMath.SmoothRange(0.8, 1.0, System.Math.Abs(ax));
                         var lateral = 1.0 - InsoleMath.SmoothRange(0.7, 1.0, System.Math.Abs(ay));
                         topZ += height * span * lateral;
                         break;
                     }
-                case InsoleElementType.PadBuckle:
+                case InsoleElementType.MortonExtension:
                     {
                         var span = 1.0 - InsoleMath.SmoothRange(0.65, 1.0, System.Math.Abs(ax));
                         var width = 1.0 - InsoleMath.SmoothRange(0.6, 1.0, System.Math.Abs(ay));
                         padAdditive = System.Math.Max(padAdditive, height * span * width);
                         break;
                     }
-                case InsoleElementType.InternalBuckle:
+                case InsoleElementType.HeelHorseshoe:
                     {
                         var distance = System.Math.Sqrt(ax * ax + ay * ay);
                         if (distance < 1.0)
@@ -311,7 +310,7 @@ public sealed class InsoleSurfaceModel
                         }
                         break;
                     }
-                case InsoleElementType.KineticLifting:
+                case InsoleElementType.KineticWedge:
                     if (System.Math.Abs(ax) < 1.0 && System.Math.Abs(ay) < 1.0)
                     {
                         var envelope = (1.0 - ax * ax) * (1.0 - ax * ax);
@@ -320,7 +319,7 @@ public sealed class InsoleSurfaceModel
                         topZ += height * envelope * independentColumns * medialOnly;
                     }
                     break;
-                case InsoleElementType.WindowedLifting:
+                case InsoleElementType.MetatarsalOlive:
                     {
                         var spread = 1.0 - 0.45 * InsoleMath.SmoothRange(-0.2, 1.0, ax);
                         var normalizedY = ay / System.Math.Max(0.30, spread);

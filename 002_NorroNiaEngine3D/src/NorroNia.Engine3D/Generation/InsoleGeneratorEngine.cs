@@ -40,7 +40,7 @@ public sealed class InsoleGeneratorEngine : IInsoleGenerator
 
         footOnly.RecalculateBounds();
         double fieldCell = Math.Clamp(footOnly.Bounds.SizeX / 320.0, 0.5, 1.0);
-        var heightField = PlantarHeightField.Build(footOnly, fieldCell, sharpCornerMaxMm: 14);
+        var heightField = PlantarHeightField.Build(footOnly, fieldCell, paddingMm: 14);
         progress?.Report(0.3);
 
         var warnings = new List<string>();

@@ -61,7 +61,7 @@ public sealed class FootOrientationService
         FitFootCrossSection(baseMesh, footOnly);
         ApplySymmetryDescent(baseMesh, footOnly);
 
-        var side = hint == FootSide.Unknown ? DetectSide(footOnly, expectedPlantarPrint) : hint;
+        var side = hint == FootSide.Auto ? DetectSide(footOnly, expectedPlantarPrint) : hint;
         baseMesh.RecalculateNormals();
         footOnly.RecalculateNormals();
 

@@ -213,9 +213,9 @@ public static class InsolePrescriptionService
             p.HeelCupDepthMm = Math.Max(p.HeelCupDepthMm, 16);
             heelDensity = Math.Max(15, heelDensity - 8);
             // Calce en el TACÓN.
-            var calce = InsoleElement.CreateDefault(InsoleElementType.HalluxSpacer);
-            calce.X = 0.17;
-            calce.Y = 0.10;
+            var calce = InsoleElement.CreateDefault(InsoleElementType.KineticWedge);
+            calce.T = 0.17;
+            calce.U = 0.10;
             calce.LengthMm = Math.Round(22 * grosor);
             calce.WidthMm = Math.Round(20 * grosor);
             calce.HeightMm = 2.5;
@@ -226,9 +226,9 @@ public static class InsolePrescriptionService
         if (conditions.HasFlag(FootCondition.Metatarsalgia))
         {
             // Almohadilla metatarsal sobre los metatarsos centrales.
-            var padM = InsoleElement.CreateDefault(InsoleElementType.MetatarsalDome);
-            padM.X = 0.62;
-            padM.Y = 0.05;
+            var padM = InsoleElement.CreateDefault(InsoleElementType.MetatarsalPad);
+            padM.T = 0.62;
+            padM.U = 0.05;
             padM.LengthMm = Math.Round(32 * grosor);
             padM.WidthMm = Math.Round(24 * grosor);
             padM.HeightMm = weight > 90 ? 4 : 5;
@@ -239,9 +239,9 @@ public static class InsolePrescriptionService
         if (conditions.HasFlag(FootCondition.HalluxLimitus))
         {
             // Elemento bajo el primer radio.
-            var juanete = InsoleElement.CreateDefault(InsoleElementType.HalluxSpacer);
-            juanete.X = 0.74;
-            juanete.Y = 0.72;
+            var juanete = InsoleElement.CreateDefault(InsoleElementType.KineticWedge);
+            juanete.T = 0.74;
+            juanete.U = 0.72;
             juanete.LengthMm = Math.Round(26 * grosor);
             juanete.WidthMm = Math.Round(22 * grosor);
             juanete.HeightMm = 2;
