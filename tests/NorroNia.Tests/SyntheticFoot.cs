@@ -50,6 +50,10 @@ public static class SyntheticFoot
         return mesh;
     }
 
+    /// <summary>Copia de la malla con cada vértice transformado.</summary>
+    public static Mesh3D Transform(Mesh3D mesh, Func<Point3D, Point3D> map) =>
+        new(mesh.Vertices.Select(map), mesh.TriangleIndices);
+
     private static void AddQuadIndices(this Mesh3D mesh, int a, int b, int c, int d) =>
         mesh.TriangleIndices.AddRange(new[] { a, b, c, a, c, d });
 }

@@ -63,9 +63,14 @@ public sealed class InsoleOutlineBuilder
 
         var points = new List<(double X, double Y)> { (newHeel, 0.5 * (low[0] + high[0])) };
         for (var k = 0; k < xs.Count; k++) points.Add((MapX(xs[k]), low[k]));
-        points.Add((MapX(toeTarget), 0.5 * (low[^1] + high[^1])));
+        points.Add((MapX(toe), 0.5 * (low[^1] + high[^1])));
         for (var k = xs.Count - 1; k >= 0; k--) points.Add((MapX(xs[k]), high[k]));
-        return new InsoleOutline(SmoothClosed(points, 3));
+
+        // El suavizado redondea las puntas; se devuelven los extremos a su sitio.
+        points = SmoothClosed(points, 3);
+        var (minX, maxX) = (points.Min(p => p.X), points.Max(p => p.X));
+        var scaleX = (MapX(toe) - newHeel) / (maxX - minX);
+        return new InsoleOutline(points.Select(p => (newHeel + (p.X - minX) * scaleX, p.Y)).ToList());
     }
 
     /// <summary>

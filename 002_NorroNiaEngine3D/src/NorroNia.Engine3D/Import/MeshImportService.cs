@@ -37,7 +37,7 @@ public sealed class MeshImportService : IMeshImportService
     {
         using var archive = ZipFile.OpenRead(filePath);
         var entry = archive.Entries
-            .Where(e => new[] { ".stl", ".obj", ".ply", ".glb" }.Contains(Path.GetExtension(e.FullName).ToLowerInvariant()))
+            .Where(e => new[] { ".stl", ".obj", ".ply", ".glb", ".model" }.Contains(Path.GetExtension(e.FullName).ToLowerInvariant()))
             .OrderByDescending(e => e.Length)
             .FirstOrDefault() ?? throw new InvalidDataException("No supported mesh files found in 3MF archive.");
 

@@ -95,7 +95,7 @@ public class BiomechanicalAnalysisService
             conditions |= FootCondition.CavusFoot;
         }
         if (HasAny(patient, "diabetes", "diabética"))                  conditions |= FootCondition.Diabetic;
-        if (HasAny(patient, "plantar", "fasciĂ­tis"))                    conditions |= FootCondition.PlantarFasciitis;
+        if (HasAny(patient, "plantar", "fascitis"))                    conditions |= FootCondition.PlantarFasciitis;
         if (HasAny(patient, "metatarsalgia", "metatarso"))             conditions |= FootCondition.Metatarsalgia;
         if (HasAny(patient, "hallux", "rigidus"))                      conditions |= FootCondition.HalluxLimitus;
         result.Conditions = conditions;
