@@ -9,7 +9,7 @@ namespace NorroNia.Tests;
 /// </summary>
 public static class SyntheticFoot
 {
-    public static Mesh3D Build(double lengthMm = 255, bool left = false, int stations = 48, int across = 16)
+    public static Mesh3D Build(double lengthMm = 255, bool left = false, double archMm = 20, int stations = 48, int across = 16)
     {
         var side = left ? -1.0 : 1.0;
         var (halfWidth, height) = (new[] { 27.0, 31, 33, 31, 32, 42, 50, 48, 40, 28, 20 }, new[] { 22.0, 32, 38, 40, 40, 38, 32, 26, 22, 18, 12, 6 });
@@ -33,7 +33,7 @@ public static class SyntheticFoot
                 {
                     var v = -1 + 2.0 * j / across;
                     var medial = Math.Max(0, v * side);
-                    var bottom = 20 * Math.Exp(-0.5 * Math.Pow((t - 0.43) / 0.1, 2)) * medial + 5 * Math.Pow(Math.Abs(v), 8);
+                    var bottom = archMm * Math.Exp(-0.5 * Math.Pow((t - 0.43) / 0.1, 2)) * medial + 5 * Math.Pow(Math.Abs(v), 8);
                     var z = top ? bottom + Table(height, t) * Math.Sqrt(1 - v * v) : bottom;
                     mesh.Vertices.Add(new Point3D(t * lengthMm, center + v * w, z));
                 }
