@@ -50,6 +50,13 @@ public static class SyntheticFoot
         return mesh;
     }
 
+    /// <summary>Caja cerrada de 12 triángulos con las normales hacia fuera.</summary>
+    public static Mesh3D Box(double x0, double y0, double z0, double x1, double y1, double z1)
+    {
+        var corners = Enumerable.Range(0, 8).Select(i => new Point3D((i & 1) == 0 ? x0 : x1, (i & 2) == 0 ? y0 : y1, (i & 4) == 0 ? z0 : z1));
+        return new Mesh3D(corners, new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 });
+    }
+
     /// <summary>Copia de la malla con cada vértice transformado.</summary>
     public static Mesh3D Transform(Mesh3D mesh, Func<Point3D, Point3D> map) =>
         new(mesh.Vertices.Select(map), mesh.TriangleIndices);
