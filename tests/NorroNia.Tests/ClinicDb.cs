@@ -16,6 +16,14 @@ public static class ClinicDb
         return folder;
     }
 
+    /// <summary>Ruta dentro de la copia del repositorio.</summary>
+    public static string RepoPath(params string[] parts)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "NorroNia.slnx"))) root = Path.GetDirectoryName(root)!;
+        return Path.Combine(new[] { root }.Concat(parts).ToArray());
+    }
+
     public static string NewFolder() =>
         Path.Combine(Path.GetTempPath(), "norronia-tests", Guid.NewGuid().ToString("N"));
 }

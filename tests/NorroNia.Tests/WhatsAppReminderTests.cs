@@ -102,9 +102,7 @@ public class WhatsAppReminderTests
             _log = log;
             var hours = (13 - DateTime.UtcNow.Hour + 36) % 24 - 12;
             Set("TZ", hours == 0 ? "Etc/GMT" : hours > 0 ? $"Etc/GMT-{hours}" : $"Etc/GMT+{-hours}");
-            var root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "NorroNia.slnx"))) root = Path.GetDirectoryName(root)!;
-            Set("PATH", Path.Combine(root, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Set("PATH", ClinicDb.RepoPath("stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Set("XDG_OPEN_LOG", log);
         }
 
