@@ -79,7 +79,7 @@ public sealed class InsoleOutlineBuilder
     /// pida conservar su forma.
     /// </summary>
     public static InsoleOutline FromShoeTemplate(
-        InsoleOutline anatomical, List<NorroNia.Domain.ValueObjects.PlanarPoint> template, int medialSign, InsoleParameters parameters)
+        InsoleOutline anatomical, List<PlanarPoint> template, int medialSign, InsoleParameters parameters)
     {
         var raw = new InsoleOutline(template.Select(p => (p.X, p.Y)).ToList());
         var scale = parameters.ShoeTemplateKeepShape || raw.Length < 1e-6 ? 1.0 : anatomical.Length / raw.Length;
