@@ -107,6 +107,18 @@ public class InsoleGeneratorTests(DefaultDesign fixture) : IClassFixture<Default
         var covered = Design(fixture.Foot, p => { p.ShoeTemplateOutline = template; p.ShoeTemplateKeepShape = true; p.ShoeTemplateCoverToes = true; });
         Assert.DoesNotContain(covered.Warnings, w => w.Contains("toes exceed"));
         Assert.True(covered.Outline.ToeX > d.Outline.ToeX + 20);
+
+        // Plantilla larga que cubre los dedos pero es más estrecha que el pie en el talón: sin aviso.
+        var narrow = Enumerable.Range(0, 60).Select(k =>
+        {
+            var a = 2 * Math.PI * k / 60;
+            return new PlanarPoint(140 + 140 * Math.Cos(a), (Math.Cos(a) < -0.3 ? 20 : 60) * Math.Sin(a));
+        }).ToList();
+        var inside = Design(fixture.Foot, p => { p.ShoeTemplateOutline = narrow; p.ShoeTemplateKeepShape = true; });
+        var heelX = fixture.Design.Outline.HeelX + 20;
+        Assert.True(inside.Outline.ExtentAt(heelX).Superior - inside.Outline.ExtentAt(heelX).Inferior
+                    < fixture.Design.Outline.ExtentAt(heelX).Superior - fixture.Design.Outline.ExtentAt(heelX).Inferior - 10);
+        Assert.DoesNotContain(inside.Warnings, w => w.Contains("toes exceed"));
     }
 
     [Fact]

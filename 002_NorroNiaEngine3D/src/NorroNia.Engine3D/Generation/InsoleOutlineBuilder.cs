@@ -121,9 +121,10 @@ public sealed class InsoleOutlineBuilder
         return new InsoleOutline(lows.Concat(highs).ToList());
     }
 
-    /// <summary>Cuánto (mm) se sale el contorno anatómico del contorno dado; 0 si queda dentro.</summary>
+    /// <summary>Cuánto (mm) se salen los dedos del contorno anatómico del contorno dado; 0 si quedan dentro.</summary>
     public static double ToesOutsideMm(InsoleOutline outline, InsoleOutline anatomical) =>
-        Math.Max(0.0, anatomical.Points.Max(p => -outline.SignedDistance(p.X, p.Y)));
+        Math.Max(0.0, anatomical.Points.Where(p => anatomical.T(p.X) > ToeStart)
+            .Select(p => -outline.SignedDistance(p.X, p.Y)).DefaultIfEmpty(0.0).Max());
 
     /// <summary>Escala el contorno a lo largo de X, desde el talón, hasta el largo pedido.</summary>
     public static InsoleOutline FitLength(InsoleOutline outline, double targetMm)

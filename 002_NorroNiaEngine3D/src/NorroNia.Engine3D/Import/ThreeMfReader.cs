@@ -8,12 +8,13 @@ namespace NorroNia.Engine3D.Import;
 /// <summary>Lee la parte de modelo de un 3MF (XML con &lt;vertices&gt; y &lt;triangles&gt; por objeto).</summary>
 public static class ThreeMfReader
 {
-    /// <summary>Malla del objeto principal de la parte: el que tiene más triángulos.</summary>
+    /// <summary>Malla del objeto principal de la parte: el que tiene más triángulos, en milímetros.</summary>
     public static Mesh3D LoadMainMesh(string path)
     {
         Mesh3D? main = null;
         Mesh3D? current = null;
         var culture = CultureInfo.InvariantCulture;
+        var scale = 1.0;
         using var reader = XmlReader.Create(path);
         while (reader.Read())
         {
@@ -21,14 +22,26 @@ public static class ThreeMfReader
             {
                 switch (reader.LocalName)
                 {
+                    case "model":
+                        // Unidad declarada del modelo (por defecto, milímetros).
+                        scale = reader.GetAttribute("unit") switch
+                        {
+                            "micron" => 0.001,
+                            "centimeter" => 10.0,
+                            "inch" => 25.4,
+                            "foot" => 304.8,
+                            "meter" => 1000.0,
+                            _ => 1.0,
+                        };
+                        break;
                     case "mesh":
                         current = new Mesh3D();
                         break;
                     case "vertex" when current != null:
                         current.Vertices.Add(new Point3D(
-                            double.Parse(reader.GetAttribute("x")!, culture),
-                            double.Parse(reader.GetAttribute("y")!, culture),
-                            double.Parse(reader.GetAttribute("z")!, culture)));
+                            double.Parse(reader.GetAttribute("x")!, culture) * scale,
+                            double.Parse(reader.GetAttribute("y")!, culture) * scale,
+                            double.Parse(reader.GetAttribute("z")!, culture) * scale));
                         break;
                     case "triangle" when current != null:
                         current.TriangleIndices.Add(int.Parse(reader.GetAttribute("v1")!, culture));
