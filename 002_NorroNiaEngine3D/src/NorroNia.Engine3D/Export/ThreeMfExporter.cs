@@ -55,7 +55,7 @@ public sealed class ThreeMfExporter
         {
             var insole = insoles[i];
             int outerObjectId = 100 + i;
-            string outerModelRel = $"3D/Objects/soleboard_outer_{i + 1}.model";
+            string outerModelRel = $"/3D/Objects/soleboard_outer_{i + 1}.model";
 
             var mesh = insole.Mesh;
             mesh.RecalculateBounds();
@@ -82,16 +82,16 @@ public sealed class ThreeMfExporter
                 if (modifierMesh == null)
                     continue;
 
-                parts.Add((extruderId++, zone.Name, modifierMesh, "zonemodifier", zone.DensityPercent, 0));
+                parts.Add((extruderId++, zone.Name, modifierMesh, "modifier_part", zone.DensityPercent, 0));
             }
 
             if (insole.EngravingPatch != null)
-                parts.Add((extruderId++, "Engraving", insole.EngravingPatch, "zonemodifier", 100, 0));
+                parts.Add((extruderId++, "Engraving", insole.EngravingPatch, "modifier_part", 100, 0));
 
             if (hasComfortLayer)
-                parts.Add((extruderId++, "Comfort", insole.ComfortMesh!, "zonemodifier", insole.ComfortDensityPercent, 0));
+                parts.Add((extruderId++, "Comfort", insole.ComfortMesh!, "modifier_part", insole.ComfortDensityPercent, 0));
             if (insole.EngravingMesh != null)
-                parts.Add((extruderId++, "EngravingText", insole.EngravingMesh, "nonprintable", 0, 0));
+                parts.Add((extruderId++, "EngravingText", insole.EngravingMesh, "negative_part", 0, 0));
 
             WriteEntry(zip, outerModelRel.TrimStart('/'), BuildObjectModel(parts.Select(part => (part.Id, part.Mesh)).ToList()));
 
@@ -145,7 +145,7 @@ public sealed class ThreeMfExporter
                 modelSettingsXml.AppendLine($"      <metadata key=\"matrix\" value=\"1 0 0 0 0 1 0 0 0 0 1 0 0 0 0 1\"/>");
                 if (part.ExtruderId > 0)
                     modelSettingsXml.AppendLine($"      <metadata key=\"extruder\" value=\"{part.ExtruderId}\"/>");
-                if (part.ExtruderType == "zonemodifier")
+                if (part.ExtruderType == "modifier_part")
                 {
                     modelSettingsXml.AppendLine($"      <metadata key=\"sparse_infill_density\" value=\"{part.Density}\"/>");
                     modelSettingsXml.AppendLine($"      <metadata key=\"sparse_infill_pattern\" value=\"{insole.InfillPattern}\"/>");
@@ -179,8 +179,8 @@ public sealed class ThreeMfExporter
         modelSettingsXml.AppendLine("  </assemble>");
         modelSettingsXml.AppendLine("</config>");
         WriteEntry(zip, "3D/3dmodel.model", objectsXml.ToString());
-        WriteEntry(zip, "_rels/3dmodel.model.rels", modelRelsXml.ToString());
-        WriteEntry(zip, "3D/Metadata/model_settings.config", modelSettingsXml.ToString());
+        WriteEntry(zip, "3D/_rels/3dmodel.model.rels", modelRelsXml.ToString());
+        WriteEntry(zip, "Metadata/model_settings.config", modelSettingsXml.ToString());
         if (!string.IsNullOrWhiteSpace(projectSettingsJson))
             WriteEntry(zip, "Metadata/project_settings.config", projectSettingsJson);
         WriteEntry(zip, "Metadata/slice_info.config", $@"<?xml version=""1.0"" encoding=""UTF-8""?>
