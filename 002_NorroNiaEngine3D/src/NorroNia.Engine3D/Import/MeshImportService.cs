@@ -63,7 +63,8 @@ public sealed class MeshImportService : IMeshImportService
         }
 
         var jsonLength = BitConverter.ToInt32(state.Bytes, 12);
-        state.Root = JsonDocument.Parse(Encoding.UTF8.GetString(state.Bytes, 20, jsonLength)).RootElement;
+        using var json = JsonDocument.Parse(Encoding.UTF8.GetString(state.Bytes, 20, jsonLength));
+        state.Root = json.RootElement;
         state.BinOffset = 20 + jsonLength + 8;
         if (state.BinOffset > state.Bytes.Length)
         {
@@ -294,7 +295,7 @@ public sealed class MeshImportService : IMeshImportService
         using var reader = new StreamReader(filePath);
         string? line;
         bool inHeader = true, isBinary = false;
-        int vertexCount = 0, faceCount = 0;
+        int vertexCount = 0, faceCount = 0, facesRead = 0;
 
         while ((line = reader.ReadLine()) != null)
         {
@@ -332,12 +333,13 @@ public sealed class MeshImportService : IMeshImportService
                     mesh.Vertices.Add(new Point3D(double.Parse(parts[0], culture), double.Parse(parts[1], culture), double.Parse(parts[2], culture)));
                 }
             }
-            else if (mesh.TriangleIndices.Count / 3 < faceCount)
+            else if (facesRead < faceCount)
             {
                  var parts = line.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries);
                  if (parts.Length >= 4 && int.Parse(parts[0], culture) >= 3)
                  {
                      var n = int.Parse(parts[0], culture);
+                     facesRead++;
                      var indices = new int[n];
                      for (var i = 0; i < n; i++)
                      {
