@@ -116,6 +116,10 @@ public class MeshToolsTests
 
         Assert.False(FoamMoldConverter.Detect(SyntheticFoot.Build()).IsMold);
         Assert.False(FoamMoldConverter.Detect(FoamTop(0)).IsMold);
+        // Un bloque macizo de 30 mm no tiene hueco: su cara de abajo no es la huella de un pie.
+        var block = SyntheticFoot.Box(0, 0, 0, 320, 140, 30);
+        for (var i = 0; i < 5; i++) block = MeshIndustrialFinisher.Subdivide(block);
+        Assert.False(FoamMoldConverter.Detect(block).IsMold);
         Assert.Throws<InvalidOperationException>(() => FoamMoldConverter.ToPlantarSurface(FoamTop(0), out _));
     }
 

@@ -110,14 +110,6 @@ namespace NorroNia.Engine3D.Processing
             up *= sign;
             roofLevel *= sign;
 
-            // Deepest point below the roof, ignoring anything more than 80 mm down.
-            double cavity = 0;
-            foreach (var p in verts)
-            {
-                double d = Vector3D.DotProduct((Vector3D)p, up) - roofLevel;
-                if (d < cavity && d > -80) cavity = d;
-            }
-
             // 3) Height map on the roof plane: 2 mm cells, highest point per cell relative to the roof.
             var cell = new Dictionary<(int, int), double>();
             foreach (var p in verts)
@@ -128,6 +120,11 @@ namespace NorroNia.Engine3D.Processing
                 double u = Vector3D.DotProduct(v, up) - roofLevel;
                 if (!cell.TryGetValue(key, out var cur) || u > cur) cell[key] = u;
             }
+            // Deepest cell top below the roof (the hollow the roof leaves open), ignoring anything
+            // more than 80 mm down. A solid block's far face lies under its roof and is no hollow.
+            double cavity = 0;
+            foreach (var d in cell.Values)
+                if (d < cavity && d > -80) cavity = d;
             // The roof's in-plane extent, inset by 4 mm.
             double fLoU = roof.minU + 4, fHiU = roof.maxU - 4, fLoV = roof.minV + 4, fHiV = roof.maxV - 4;
             // Probe every 4 mm along the border of that extent.
