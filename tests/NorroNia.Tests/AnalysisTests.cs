@@ -23,6 +23,7 @@ public class AnalysisTests
         Assert.InRange(r.FootLengthMm, 245, 265);
         Assert.Equal((int)Math.Round((r.FootLengthMm + 15) * 0.15), r.EuSize);
         Assert.Equal(FootMeasurements.DescribeArch(r.ArchIndex), r.ArchMorphology);
+        Assert.Equal("Normal", r.ForefootWidth);
         Assert.Equal(FootCondition.Diabetic | FootCondition.PlantarFasciitis, r.Conditions);
         Assert.Equal("Alto", r.RiskLevel);
         Assert.Equal("Plantilla para pie diabético", r.RecommendedType);
@@ -86,6 +87,10 @@ public class AnalysisTests
         (rx, p) = Apply(9, FootCondition.FlatFoot, weight: null);
         Assert.Equal((2.5, 20.0, 2.0, 5.0, "PLA"), (p.ThicknessMm, p.HeelCupDepthMm, p.RearfootPostDeg, p.ToeExtensionMm, rx.Print.Material));
         Assert.Contains(rx.Reasons, r => r.StartsWith("Sin peso indicado: se asume 30 kg"));
+
+        // Con huella de arco alto sigue siendo pie plano pediátrico: sin el apoyo lateral del pie cavo.
+        (_, p) = Apply(9, FootCondition.FlatFoot, foot: new FootMeasurements { LengthMm = 200, ArchIndex = 0.15, ArchHeightMm = 20 });
+        Assert.Equal((20.0, 0.0), (p.HeelCupDepthMm, p.LateralArchHeightMm));
 
         (rx, p) = Apply(4, FootCondition.PediatricFlatFoot, weight: 18);
         Assert.Equal((16.0, 0.0, 8 * 0.65), (p.HeelCupDepthMm, p.RearfootPostDeg, p.MedialArchHeightMm));

@@ -236,7 +236,7 @@ public class BiomechanicalAnalysisService
         }
         else
         {
-            result.ShoeRecommendation = result.ForefootWidth is "Normal" or "Ancho"
+            result.ShoeRecommendation = result.ForefootWidth is "Ancho"
                 ? "Calzado de horma ancha."
                 : "Calzado neutro de horma estándar.";
         }
@@ -396,7 +396,7 @@ public class BiomechanicalAnalysisService
         return ratio switch
         {
             < 0.35           => "Angosto",
-            < 0.40           => "N/A",
+            < 0.40           => "Normal",
             < 0.43           => "Normal",
             _                => "Ancho",
         };

@@ -155,7 +155,7 @@ public static class InsolePrescriptionService
             {
                 conditions |= isChild ? FootCondition.PediatricFlatFoot : FootCondition.FlatFoot;
             }
-            else if (foot.ArchIndex < 0.19 && !conditions.HasFlag(FootCondition.FlatFoot))
+            else if (foot.ArchIndex < 0.19 && !conditions.HasFlag(FootCondition.FlatFoot) && !pediatricFlat)
             {
                 conditions |= FootCondition.CavusFoot;
             }
