@@ -54,19 +54,25 @@ public class DatabaseTests
         Assert.Contains("Falta la clave", missing.Message);
     }
 
-    [Fact]
-    public async Task PlainDatabaseOfAnOlderInstallIsMigratedEncrypted()
+    /// <summary>clinic.db sin cifrar de una instalación anterior, con un paciente.</summary>
+    private static (string Folder, string Path) PlainDatabase(bool walJournal)
     {
         var folder = ClinicDb.NewFolder();
         Directory.CreateDirectory(folder);
         var path = Path.Combine(folder, "clinic.db");
         var options = new DbContextOptionsBuilder<ClinicDbContext>().UseSqlite($"Data Source={path};Pooling=False").Options;
-        using (var old = new ClinicDbContext(options))
-        {
-            old.Database.EnsureCreated();
-            old.Patients.Add(new Patient { FirstName = "Luis", LastName = "Gómez", Dni = "12345678Z" });
-            old.SaveChanges();
-        }
+        using var old = new ClinicDbContext(options);
+        old.Database.EnsureCreated();
+        old.Patients.Add(new Patient { FirstName = "Luis", LastName = "Gómez", Dni = "12345678Z" });
+        old.SaveChanges();
+        if (!walJournal) old.Database.ExecuteSqlRaw("PRAGMA journal_mode=DELETE");
+        return (folder, path);
+    }
+
+    [Fact]
+    public async Task PlainDatabaseOfAnOlderInstallIsMigratedEncrypted()
+    {
+        var (folder, path) = PlainDatabase(walJournal: true);
         Assert.True(ClinicDbContextFactory.IsPlainSqlite(path));
 
         ClinicDbContextFactory.Configure(folder);
@@ -76,6 +82,34 @@ public class DatabaseTests
         Assert.False(File.Exists(path + "-wal"));
         var found = await new PatientRepository().SearchAsync("12345678");
         Assert.Equal("Luis Gómez", Assert.Single(found).FullName);
+    }
+
+    [Fact]
+    public async Task MigrationStoppedByALockedLeftoverKeepsTheEncryptedCopyInPlace()
+    {
+        var (folder, path) = PlainDatabase(walJournal: false);
+        // Un resto del diario que no se deja borrar, como si otro proceso lo tuviera bloqueado.
+        var leftover = path + "-shm";
+        File.WriteAllText(leftover, "");
+        static int Chattr(string flag, string file)
+        {
+            using var process = System.Diagnostics.Process.Start("chattr", new[] { flag, file });
+            process.WaitForExit();
+            return process.ExitCode;
+        }
+        if (Chattr("+i", leftover) != 0) return; // sistema de ficheros sin atributo inmutable
+        try
+        {
+            Assert.ThrowsAny<Exception>(() => ClinicDbContextFactory.Configure(folder));
+        }
+        finally
+        {
+            Chattr("-i", leftover);
+        }
+
+        ClinicDbContextFactory.Configure(folder);
+        Assert.False(ClinicDbContextFactory.IsPlainSqlite(path));
+        Assert.Equal("Luis Gómez", Assert.Single(await new PatientRepository().GetAllAsync()).FullName);
     }
 
     [Fact]

@@ -81,15 +81,17 @@ public static class ClinicDbContextFactory
 
         // Liberar todas las conexiones antes de manipular los ficheros.
         SqliteConnection.ClearAllPools();
-        Overwrite(plainPath);
-        File.Delete(plainPath);
+        // La copia cifrada ocupa el sitio de la original en un solo paso; la original queda aparte para borrarla.
+        var replacedPath = plainPath + ".plano";
+        File.Replace(encryptedPath, plainPath, replacedPath);
+        Overwrite(replacedPath);
+        File.Delete(replacedPath);
         foreach (var leftover in new[] { plainPath + "-wal", plainPath + "-shm" })
         {
             if (!File.Exists(leftover)) continue;
             Overwrite(leftover);
             File.Delete(leftover);
         }
-        File.Move(encryptedPath, plainPath);
     }
 
     /// <summary>Sobrescribe el fichero con ceros antes de borrarlo, para que no quede el contenido en claro en disco.</summary>
