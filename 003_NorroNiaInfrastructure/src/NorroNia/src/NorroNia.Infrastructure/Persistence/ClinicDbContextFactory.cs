@@ -84,9 +84,7 @@ public static class ClinicDbContextFactory
         // La copia cifrada ocupa el sitio de la original en un solo paso; la original queda aparte para borrarla.
         var replacedPath = plainPath + ".plano";
         File.Replace(encryptedPath, plainPath, replacedPath);
-        Overwrite(replacedPath);
-        File.Delete(replacedPath);
-        foreach (var leftover in new[] { plainPath + "-wal", plainPath + "-shm" })
+        foreach (var leftover in new[] { replacedPath, plainPath + "-wal", plainPath + "-shm" })
         {
             if (!File.Exists(leftover)) continue;
             Overwrite(leftover);
