@@ -4,15 +4,13 @@ namespace NorroNia.Domain;
 public static class Str
 {
     // Clasificación de la huella por el índice del arco (mismos textos que la base de datos).
-    public const string str033 = "Sin datos";
-    public const string str008 = "Huella de arco alto";
-    public const string str019 = "Huella de arco medio-alto (en el límite)";
-    public const string str071 = "Huella de arco medio";
-    public const string str072 = "Huella de arco medio-bajo (en el límite)";
-    public const string str005 = "Huella de arco bajo";
+    public const string ArchNoData = "Sin datos";
+    public const string ArchHigh = "Huella de arco alto";
+    public const string ArchMidHigh = "Huella de arco medio-alto (en el límite)";
+    public const string ArchMid = "Huella de arco medio";
+    public const string ArchMidLow = "Huella de arco medio-bajo (en el límite)";
+    public const string ArchLow = "Huella de arco bajo";
 
     // Generador de plantillas.
-    public const string str1758 = "footScan";
-    public const string str1929 = "parameters";
-    public const string str1759 = "El escaneo no tiene geometría suficiente para generar la plantilla.";
+    public const string ScanTooSmall = "El escaneo no tiene geometría suficiente para generar la plantilla.";
 }

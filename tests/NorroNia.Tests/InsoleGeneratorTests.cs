@@ -167,7 +167,7 @@ public class InsoleGeneratorTests(DefaultDesign fixture) : IClassFixture<Default
         Assert.Equal("footScan", Assert.Throws<ArgumentNullException>(() => generator.Generate(null!, new InsoleParameters())).ParamName);
         Assert.Equal("parameters", Assert.Throws<ArgumentNullException>(() => generator.Generate(fixture.Foot, null!)).ParamName);
         var tiny = new Mesh3D(new[] { new Point3D(0, 0, 0), new Point3D(1, 0, 0) }, new[] { 0, 1, 0 });
-        Assert.Equal(Str.str1759, Assert.Throws<InvalidOperationException>(() => generator.Generate(tiny, new InsoleParameters())).Message);
+        Assert.Equal(Str.ScanTooSmall, Assert.Throws<InvalidOperationException>(() => generator.Generate(tiny, new InsoleParameters())).Message);
     }
 
     [Theory]

@@ -40,11 +40,11 @@ public sealed class FootMeasurements
     /// <summary>Arch Index'ten kemer sınıflandırması.</summary>
     public static string DescribeArch(double index)
     {
-        if (index <= 0) return Str.str033;
-        if (index < ClearlyHighArch) return Str.str008;
-        if (index < 0.21) return Str.str019;
-        if (index <= 0.26) return Str.str071;
-        if (index <= ClearlyLowArch) return Str.str072;
-        return Str.str005;
+        if (index <= 0) return Str.ArchNoData;
+        if (index < ClearlyHighArch) return Str.ArchHigh;
+        if (index < 0.21) return Str.ArchMidHigh;
+        if (index <= 0.26) return Str.ArchMid;
+        if (index <= ClearlyLowArch) return Str.ArchMidLow;
+        return Str.ArchLow;
     }
 }

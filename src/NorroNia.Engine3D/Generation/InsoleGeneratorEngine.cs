@@ -25,10 +25,10 @@ public sealed class InsoleGeneratorEngine : IInsoleGenerator
     public InsoleDesign Design(Mesh3D footScan, InsoleParameters parameters,
         IProgress<double>? progress = null)
     {
-        if (footScan is null) throw new ArgumentNullException(Str.str1758);
-        if (parameters is null) throw new ArgumentNullException(Str.str1929);
+        if (footScan is null) throw new ArgumentNullException(nameof(footScan));
+        if (parameters is null) throw new ArgumentNullException(nameof(parameters));
         if (footScan.Vertices.Count < 3 || footScan.TriangleIndices.Count < 3)
-            throw new InvalidOperationException(Str.str1759);
+            throw new InvalidOperationException(Str.ScanTooSmall);
 
         progress?.Report(0.05);
         parameters.GenerationMode = GenerationMode.InsoleMolds;
