@@ -13,16 +13,16 @@ public sealed class InsoleSolidMesher
     private const int CurveRows = 8;
     private const int LowerRows = 13;
     private const int ClosingRows = 3;
-    private const int DoubleSidedVertexCount = 268_435_456;
+    private const int SoleIndexOffset = 268_435_456;
 
-    private readonly List<(double X, double Y, double Zt)> TopPoints = new();
-    private readonly List<Point3D> TopPos = new();
-    private readonly List<double> TopNz = new();
+    private readonly List<(double X, double Y, double EdgeDistance)> TopPoints = new();
+    private readonly List<Point3D> SidePos = new();
+    private readonly List<double> SideCoreZ = new();
     private readonly List<int> TopIdx = new();
     private List<List<int[]>> TopHoleRings = new();
-    private readonly List<Point3D> BotPos = new();
+    private readonly List<Point3D> SideCorePos = new();
     private Func<double, double, double, double>? CoreTop;
-    private double Rim;
+    private double FlareSlope;
 
     public int SkippedHoles { get; private set; }
 
@@ -30,10 +30,10 @@ public sealed class InsoleSolidMesher
     {
         CoreTop = null;
         BuildTop(outline, surface, rimRoundMm, wallFlareDeg);
-        return BuildManifold(surface, (x, y, c) => surface.TopZ(x, y, c), TopPos.Select(p => p.Z).ToList());
+        return BuildManifold(surface, (x, y, c) => surface.TopZ(x, y, c), SidePos.Select(p => p.Z).ToList());
     }
 
-    public (Mesh3D Full, Mesh3D Soft) BuildWithTopLayer(
+    public (Mesh3D Core, Mesh3D TopLayer) BuildWithTopLayer(
         InsoleOutline outline, InsoleSurfaceModel surface, double rimRoundMm, double wallFlareDeg, double skinMm)
     {
         Func<double, double, double, double> coreTop = (x, y, c) => surface.CoreTopZ(x, y, c, skinMm);
@@ -42,10 +42,10 @@ public sealed class InsoleSolidMesher
         {
             BuildTop(outline, surface, rimRoundMm, wallFlareDeg);
 
-            var full = BuildManifold(surface, (x, y, c) => surface.FullTopZ(x, y, c), TopPos.Select(p => p.Z).ToList());
+            var full = BuildManifold(surface, (x, y, c) => surface.FullTopZ(x, y, c), SidePos.Select(p => p.Z).ToList());
 
-            var soft = BuildManifold(surface, coreTop, TopNz);
-            return (soft, SubtractContainedGeometry(full, soft));
+            var core = BuildManifold(surface, coreTop, SideCoreZ);
+            return (core, SubtractContainedGeometry(full, core));
         }
         finally
         {
@@ -95,17 +95,17 @@ public sealed class InsoleSolidMesher
     /// </summary>
     private void BuildTop(InsoleOutline outline, InsoleSurfaceModel surface, double rimRoundMm, double wallFlareDeg)
     {
-        Rim = Math.Tan(Math.Clamp(wallFlareDeg, 0, 40) * Math.PI / 180);
+        FlareSlope = Math.Tan(Math.Clamp(wallFlareDeg, 0, 40) * Math.PI / 180);
         TopPoints.Clear();
-        TopPos.Clear();
-        TopNz.Clear();
-        BotPos.Clear();
+        SidePos.Clear();
+        SideCoreZ.Clear();
+        SideCorePos.Clear();
         TopIdx.Clear();
 
         var scale = Math.Clamp(outline.Length / 170, 0.9, 1.6);
         var round = Math.Clamp(rimRoundMm, 0.8, 5);
         var maxSurf = outline.Points.Max(p => surface.FullTopZ(p.X, p.Y, 0)) - surface.BottomZ;
-        var bandH = Math.Max(round + 2.5 * scale, maxSurf * Rim + 2 * scale + 1);
+        var bandH = Math.Max(round + 2.5 * scale, maxSurf * FlareSlope + 2 * scale + 1);
         var bandBase0 = round + 1.5 * scale;
 
         var validHoles = new List<InsoleOutline>();
@@ -125,7 +125,7 @@ public sealed class InsoleSolidMesher
         loops.Add(AddRing(outline,
             (x, y, c) => surface.FullTopZ(x, y, c),
             coreTop,
-            surface.BottomZ, borderLoops.Outer, round, bandH, scale, Rim));
+            surface.BottomZ, borderLoops.Outer, round, bandH, scale, FlareSlope));
         foreach (var (hole, ring) in borderLoops.Holes)
         {
             Func<double, double, double, double>? holeCore = coreTop is null
@@ -360,11 +360,11 @@ public sealed class InsoleSolidMesher
         var cosX = new double[n];
         var cosY = new double[n];
         var span = new double[n];
-        var cBands = levels.Select(_ => new double[n]).ToList();
-        var cLow = levels.Select(_ => new double[n]).ToList();
+        var bandTop = levels.Select(_ => new double[n]).ToList();
+        var bandCore = levels.Select(_ => new double[n]).ToList();
         for (var i = 0; i < n; i++)
         {
-            var (x, y, zt) = TopPoints[ring[i]];
+            var (x, y, _) = TopPoints[ring[i]];
             var d = o.Distance(x, y, out vx[i], out vy[i]);
             cosX[i] = d > 1e-9 ? (x - vx[i]) / d : 0;
             cosY[i] = d > 1e-9 ? (y - vy[i]) / d : 0;
@@ -374,8 +374,8 @@ public sealed class InsoleSolidMesher
                 var c = levels[k];
                 var px = vx[i] + cosX[i] * c * span[i];
                 var py = vy[i] + cosY[i] * c * span[i];
-                cBands[k][i] = top(px, py, c);
-                cLow[k][i] = coreTop is null ? cBands[k][i] : coreTop(px, py, c);
+                bandTop[k][i] = top(px, py, c);
+                bandCore[k][i] = coreTop is null ? bandTop[k][i] : coreTop(px, py, c);
             }
         }
 
@@ -385,14 +385,14 @@ public sealed class InsoleSolidMesher
         var smooth = Math.Max(2, (int)Math.Round(5 / band));
         for (var k = 0; k < levels.Count; k++)
         {
-            var soft = Smooth(cBands[k], smooth, 4);
-            Smooth(cLow[k], smooth, 4);
+            var smoothed = Smooth(bandTop[k], smooth, 4);
+            Smooth(bandCore[k], smooth, 4);
             var fade = 1 - MeshMath.SmoothStep(round, bandH, levels[k]);
             for (var i = 0; i < n; i++)
             {
-                var gap = cBands[k][i] - cLow[k][i];
-                cBands[k][i] = MeshMath.Lerp(cBands[k][i], soft[i], fade);
-                cLow[k][i] = gap > 1e-9 ? cBands[k][i] - gap : cBands[k][i];
+                var gap = bandTop[k][i] - bandCore[k][i];
+                bandTop[k][i] = MeshMath.Lerp(bandTop[k][i], smoothed[i], fade);
+                bandCore[k][i] = gap > 1e-9 ? bandTop[k][i] - gap : bandTop[k][i];
             }
         }
 
@@ -402,19 +402,19 @@ public sealed class InsoleSolidMesher
             for (var k = 0; k < levels.Count; k++)
             {
                 var (px, py) = PointOnPath(levels[k], ref path);
-                upper[k][i] = SidePoint(px, py, cBands[k][i], cLow[k][i]);
+                upper[k][i] = SidePoint(px, py, bandTop[k][i], bandCore[k][i]);
             }
-            var zTop = cBands[0][i];
-            var slope = levels.Count > 1 ? (cBands[1][i] - zTop) / (levels[1] - levels[0]) : 0;
+            var zTop = bandTop[0][i];
+            var slope = levels.Count > 1 ? (bandTop[1][i] - zTop) / (levels[1] - levels[0]) : 0;
             var desired = Math.Max(bottomZ + 1.2, zTop - round * slope);
-            var kGauge = Math.Clamp((desired - bottomZ) * flare, 0.4, bandH - 1.5 * band);
-            (double X, double Y) p1 = (kGauge, bottomZ);
+            var soleOffset = Math.Clamp((desired - bottomZ) * flare, 0.4, bandH - 1.5 * band);
+            (double X, double Y) p1 = (soleOffset, bottomZ);
             (double X, double Y) p0 = (0, desired);
             (double X, double Y) pb = (round, zTop);
             var distPq = Math.Sqrt((p0.X - p1.X) * (p0.X - p1.X) + (p0.Y - p1.Y) * (p0.Y - p1.Y));
             var fk = Math.Min(round * 1.15, distPq * 0.55) / Math.Max(1e-9, distPq);
             (double X, double Y) pf = (p0.X + (p1.X - p0.X) * fk, p0.Y + (p1.Y - p0.Y) * fk);
-            var zCore = cLow[0][i];
+            var zCore = bandCore[0][i];
             if (coreTop is not null && zTop - zCore > 1e-6)
             {
                 // Con capa interior, el perfil se corta a la altura del núcleo: la parte
@@ -440,7 +440,7 @@ public sealed class InsoleSolidMesher
                 }
                 for (var level = 0; level < ClosingRows; level++)
                 {
-                    var (kx, ky) = PointOnPath(kGauge + (bandH - kGauge) * (level + 1.0) / 4, ref path);
+                    var (kx, ky) = PointOnPath(soleOffset + (bandH - soleOffset) * (level + 1.0) / 4, ref path);
                     closing[level][i] = SidePoint(kx, ky, bottomZ);
                 }
             }
@@ -466,7 +466,7 @@ public sealed class InsoleSolidMesher
                 }
                 for (var level = 0; level < ClosingRows; level++)
                 {
-                    var (kx, ky) = PointOnPath(kGauge + (bandH - kGauge) * (level + 1.0) / 4, ref path);
+                    var (kx, ky) = PointOnPath(soleOffset + (bandH - soleOffset) * (level + 1.0) / 4, ref path);
                     closing[level][i] = SidePoint(kx, ky, bottomZ);
                 }
             }
@@ -478,7 +478,7 @@ public sealed class InsoleSolidMesher
         for (var k = upper.Count - 1; k >= 0; k--) outerRing.Add(upper[k]);
         outerRing.AddRange(lower);
         outerRing.AddRange(closing);
-        outerRing.Add(ring.Select(i => i + DoubleSidedVertexCount).ToArray());
+        outerRing.Add(ring.Select(i => i + SoleIndexOffset).ToArray());
         return outerRing;
     }
 
@@ -501,15 +501,15 @@ public sealed class InsoleSolidMesher
     }
 
     private static (List<(double X, double Y)> Head, List<(double X, double Y)> Tail) SplitPath(
-        List<(double X, double Y)> profile, double buttonY)
+        List<(double X, double Y)> profile, double cutY)
     {
         for (var i = 1; i < profile.Count; i++)
         {
             var a = profile[i - 1];
             var b = profile[i];
-            if (b.Y > buttonY) continue;
-            var p = a.Y - b.Y > 1e-12 ? (a.Y - buttonY) / (a.Y - b.Y) : 1.0;
-            (double X, double Y) split = (a.X + (b.X - a.X) * p, buttonY);
+            if (b.Y > cutY) continue;
+            var p = a.Y - b.Y > 1e-12 ? (a.Y - cutY) / (a.Y - b.Y) : 1.0;
+            (double X, double Y) split = (a.X + (b.X - a.X) * p, cutY);
             var head = profile.Take(i).ToList();
             head.Add(split);
             var tail = new List<(double X, double Y)> { split };
@@ -570,14 +570,14 @@ public sealed class InsoleSolidMesher
 
         // Vértices: la grilla superior, su copia plana en la suela y luego los de la pared.
         for (var i = 0; i < map.Count; i++)
-            result.Vertices.Add(new Point3D(TopPoints[i].X, TopPoints[i].Y, top(TopPoints[i].X, TopPoints[i].Y, TopPoints[i].Zt)));
+            result.Vertices.Add(new Point3D(TopPoints[i].X, TopPoints[i].Y, top(TopPoints[i].X, TopPoints[i].Y, TopPoints[i].EdgeDistance)));
         for (var i = 0; i < map.Count; i++)
             result.Vertices.Add(new Point3D(TopPoints[i].X, TopPoints[i].Y, bottomZ));
         map.SideOffset = result.Vertices.Count;
-        var coreSide = ReferenceEquals(sideZ, TopNz);
-        for (var i = 0; i < TopPos.Count; i++)
+        var coreSide = ReferenceEquals(sideZ, SideCoreZ);
+        for (var i = 0; i < SidePos.Count; i++)
         {
-            var p = coreSide ? BotPos[i] : TopPos[i];
+            var p = coreSide ? SideCorePos[i] : SidePos[i];
             result.Vertices.Add(new Point3D(p.X, p.Y, sideZ[i]));
         }
 
@@ -617,9 +617,9 @@ public sealed class InsoleSolidMesher
         return result;
     }
 
-    private int GridPoint(double x, double y, double zt)
+    private int GridPoint(double x, double y, double edgeDistance)
     {
-        TopPoints.Add((x, y, zt));
+        TopPoints.Add((x, y, edgeDistance));
         return TopPoints.Count - 1;
     }
 
@@ -629,10 +629,10 @@ public sealed class InsoleSolidMesher
 
     private int SidePoint(double x, double y, double z, double coreZ, double coreX, double coreY)
     {
-        TopPos.Add(new Point3D(x, y, z));
-        BotPos.Add(new Point3D(coreX, coreY, coreZ));
-        TopNz.Add(coreZ);
-        return TopPos.Count - 1;
+        SidePos.Add(new Point3D(x, y, z));
+        SideCorePos.Add(new Point3D(coreX, coreY, coreZ));
+        SideCoreZ.Add(coreZ);
+        return SidePos.Count - 1;
     }
 
     private void Add(int a, int b, int c)
@@ -670,7 +670,7 @@ public sealed class InsoleSolidMesher
         => (p.X0 + p.DirX * c * p.Span, p.Y0 + p.DirY * c * p.Span);
 
     private static int SoleVertex(int index, ref SoleVertexMap m)
-        => index < DoubleSidedVertexCount ? index : index - DoubleSidedVertexCount + m.Count;
+        => index < SoleIndexOffset ? index : index - SoleIndexOffset + m.Count;
 
     private static int SoleVertex(int index, bool grid, ref SoleVertexMap m)
         => grid ? SoleVertex(index, ref m) : index + m.SideOffset;
