@@ -32,11 +32,7 @@ public sealed class InsoleSurfaceModel
     public double Thickness { get; }
     public double GroundZ => BottomZ + Thickness;
     public double TopOffsetMm { get; set; }
-    public double SkinStartMm
-    {
-        get => _skinStart;
-        set => _skinStart = value;
-    }
+    public double SkinStartMm { get; set; } = 3.0;
 
     public double SkinDepth(double x, double y, double edgeDistance, double skin)
     {
@@ -53,7 +49,6 @@ public sealed class InsoleSurfaceModel
 
         return skin * local;
     }
-    private double _skinStart = 3.0;
     public double FullTopZ(double x, double y, double edgeDistance) => TopZ(x, y, edgeDistance, 0.0);
     public double CoreTopZ(double x, double y, double edgeDistance, double skin) => TopZ(x, y, edgeDistance, skin);
 
@@ -74,9 +69,9 @@ public sealed class InsoleSurfaceModel
         _outline = outline;
         _p = p;
         _length = outline.Length;
-        Thickness = System.Math.Clamp(p.ThicknessMm, 1.2, 12.0);
+        Thickness = Math.Clamp(p.ThicknessMm, 1.2, 12.0);
 
-        var band = System.Math.Clamp(_length * 0.035, 4.0, 9.0);
+        var band = Math.Clamp(_length * 0.035, 4.0, 9.0);
         var insideSeed = InsoleMath.RemoveSecondarySheets(InsoleMath.FillHoles(field.Covered));
         var outsideSeed = new bool[field.Nx, field.Ny];
         for (var i = 0; i < field.Nx; i++)
@@ -93,7 +88,7 @@ public sealed class InsoleSurfaceModel
                 interior[i, j] = field.Covered[i, j] && distanceToOutside[i, j] > band;
 
         var extended = ExtendFromMask(field.Height, interior);
-        var dropSigma = System.Math.Clamp(_length * 0.018, 2.5, 5.5) / field.Cell;
+        var dropSigma = Math.Clamp(_length * 0.018, 2.5, 5.5) / field.Cell;
         var inwardCore = InsoleMath.GaussianBlur(extended, dropSigma);
         var coreBaselineAbovePlantarPeak = LowPercentileInside(inwardCore, field, outline);
         BottomZ = coreBaselineAbovePlantarPeak - Thickness;
@@ -114,15 +109,15 @@ public sealed class InsoleSurfaceModel
         {
             if (!e.AppliesTo(isLeft)) continue;
 
-            var cx = _outline.HeelX + System.Math.Clamp(e.T, 0, 1) * _length;
-            var (lat, med) = _outline.ExtentAt(cx);
-            var cy = 0.5 * (med + lat) + System.Math.Clamp(e.U, -1.2, 1.2) * (med - lat) * 0.5 * _outline.MedialSign;
-            var angle = e.RotationDeg * System.Math.PI / 180.0 * _outline.MedialSign;
+            var cx = _outline.HeelX + Math.Clamp(e.T, 0, 1) * _length;
+            var (low, high) = _outline.ExtentAt(cx);
+            var cy = 0.5 * (high + low) + Math.Clamp(e.U, -1.2, 1.2) * (high - low) * 0.5 * _outline.MedialSign;
+            var angle = e.RotationDeg * Math.PI / 180.0 * _outline.MedialSign;
             var meta = new ElementMeta
             {
                 Element = e, Cx = cx, Cy = cy,
-                Cos = System.Math.Cos(angle), Sin = System.Math.Sin(angle),
-                Hx = System.Math.Max(1, e.LengthMm * 0.5), Hy = System.Math.Max(1, e.WidthMm * 0.5),
+                Cos = Math.Cos(angle), Sin = Math.Sin(angle),
+                Hx = Math.Max(1, e.LengthMm * 0.5), Hy = Math.Max(1, e.WidthMm * 0.5),
             };
 
             if (e.Type == InsoleElementType.Hole)
@@ -131,9 +126,9 @@ public sealed class InsoleSurfaceModel
                 var hole = new List<(double X, double Y)>(72);
                 for (var k = 0; k < 72; k++)
                 {
-                    var a = 2.0 * System.Math.PI * k / 72.0;
-                    var lx = meta.Hx * System.Math.Cos(a);
-                    var ly = meta.Hy * System.Math.Sin(a);
+                    var a = 2.0 * Math.PI * k / 72.0;
+                    var lx = meta.Hx * Math.Cos(a);
+                    var ly = meta.Hy * Math.Sin(a);
                     hole.Add((cx + lx * meta.Cos - ly * meta.Sin, cy + lx * meta.Sin + ly * meta.Cos));
                 }
                 _holes.Add(hole);
@@ -160,23 +155,23 @@ public sealed class InsoleSurfaceModel
             var x = field.X(i);
             var t = outline.T(x);
             if (t is < 0.32 or > 0.56) continue; // sólo mediopié
-            var (lat, med) = outline.ExtentAt(x);
-            var cy = 0.5 * (lat + med);
-            var half = 0.5 * (med - lat);
+            var (low, high) = outline.ExtentAt(x);
+            var cy = 0.5 * (low + high);
+            var half = 0.5 * (high - low);
             for (var j = 0; j < field.Ny; j++)
             {
                 if (!field.Covered[i, j]) continue;
-                var v = (field.Y(j) - cy) / System.Math.Max(1.0, half);
+                var v = (field.Y(j) - cy) / Math.Max(1.0, half);
                 if (v > 0.15 && v < 0.85) { pressureHigh += field.Height[i, j]; nHigh++; }
                 else if (v < -0.15 && v > -0.85) { pressureLow += field.Height[i, j]; nLow++; }
             }
         }
         var asymmetry = nHigh > 0 && nLow > 0
             ? pressureHigh / nHigh - pressureLow / nLow : 0.0;
-        var toe = System.Linq.Enumerable.First(System.Linq.Enumerable.OrderByDescending(outline.Points, p => p.Item1));
-        var (side, otherSide) = outline.ExtentAt(outline.HeelX + outline.Length * 0.8);
-        var offset = System.Math.Clamp((toe.Item2 - 0.5 * (side + otherSide)) / System.Math.Max(1.0, (otherSide - side) * 0.5) / 0.25, -1.0, 1.0);
-        var medialScore = System.Math.Clamp(asymmetry / 3.0, -1.0, 1.0) + offset * 1.2;
+        var toe = outline.Points.OrderByDescending(p => p.X).First();
+        var (toeLow, toeHigh) = outline.ExtentAt(outline.HeelX + outline.Length * 0.8);
+        var offset = Math.Clamp((toe.Y - 0.5 * (toeLow + toeHigh)) / Math.Max(1.0, (toeHigh - toeLow) * 0.5) / 0.25, -1.0, 1.0);
+        var medialScore = Math.Clamp(asymmetry / 3.0, -1.0, 1.0) + offset * 1.2;
         return medialScore >= 0 ? 1 : -1;
     }
 
@@ -185,25 +180,25 @@ public sealed class InsoleSurfaceModel
 
     private double TopZ(double x, double y, double edgeDistance, double skin)
     {
-        var t = System.Math.Clamp(_outline.T(x), 0.0, 1.0);
+        var t = Math.Clamp(_outline.T(x), 0.0, 1.0);
         var u = _outline.U(x, y);
         var halfWidth = _outline.WidthAt(x);
         var medialT = InsoleMath.SmoothRange(-0.3, 0.55, u);
-        var scanFidelity = System.Math.Clamp(_p.ScanFidelity, 0.0, 1.0);
+        var scanFidelity = Math.Clamp(_p.ScanFidelity, 0.0, 1.0);
         var plantarRelief = BlendedRelief(x, y, t);
 
         var profileDepth = _length * InsoleMath.Lerp(
             InsoleMath.InterpolateProfile(t, ForefootProfile),
             InsoleMath.InterpolateProfile(t, HeelProfile),
             medialT);
-        var topZ = InsoleMath.SmoothMin(System.Math.Max(0.0, plantarRelief), profileDepth, 2.0) * scanFidelity;
+        var topZ = InsoleMath.SmoothMin(Math.Max(0.0, plantarRelief), profileDepth, 2.0) * scanFidelity;
 
         // Profiled arch scaled with relief, peaking under the arch: proportional rather
         // than additive.
         if (_p.ArchBoostPercent > 0.0)
         {
             var archMask = InsoleMath.Gaussian(t, 0.44, 0.12) * InsoleMath.SmoothRange(-0.2, 0.6, u);
-            topZ += topZ * (System.Math.Clamp(_p.ArchBoostPercent, 0.0, 60.0) / 100.0) * archMask;
+            topZ += topZ * (Math.Clamp(_p.ArchBoostPercent, 0.0, 60.0) / 100.0) * archMask;
         }
 
         var medialArch = _p.MedialArchHeightMm * InsoleMath.Gaussian(t, 0.41, 0.115)
@@ -212,13 +207,13 @@ public sealed class InsoleSurfaceModel
                           * InsoleMath.SmoothRange(0.3, -0.9, u);
         topZ = InsoleMath.SmoothMax(topZ, medialArch + lateralArch, 1.5);
 
-        var heelCup = System.Math.Max(0.0, _p.HeelCupDepthMm);
+        var heelCup = Math.Max(0.0, _p.HeelCupDepthMm);
         if (heelCup > 0.01)
         {
             var heelMask = InsoleMath.Lerp(0.36, 0.52, medialT);
             var heelPositionMask = 1.0 - InsoleMath.SmoothRange(heelMask - 0.18, heelMask, t);
-            var heelSupport = System.Math.Clamp(_length * 0.095, 9.0, 26.0);
-            var heelEdgeMask = System.Math.Clamp(1.0 - edgeDistance / heelSupport, 0.0, 1.0);
+            var heelSupport = Math.Clamp(_length * 0.095, 9.0, 26.0);
+            var heelEdgeMask = Math.Clamp(1.0 - edgeDistance / heelSupport, 0.0, 1.0);
             var heelCupDepth = heelCup * heelPositionMask * heelEdgeMask * heelEdgeMask;
             topZ = InsoleMath.SmoothMax(
                 topZ,
@@ -226,9 +221,9 @@ public sealed class InsoleSurfaceModel
                 1.0);
         }
 
-        var rim = System.Math.Clamp(_p.RimLipMm, 0.0, 8.0) * (1.0 - 0.6 * InsoleMath.SmoothRange(0.86, 1.0, t));
-        var lipSupport = System.Math.Clamp(_length * 0.035, 5.0, 10.0);
-        var lipEdgeMask = System.Math.Clamp(1.0 - edgeDistance / lipSupport, 0.0, 1.0);
+        var rim = Math.Clamp(_p.RimLipMm, 0.0, 8.0) * (1.0 - 0.6 * InsoleMath.SmoothRange(0.86, 1.0, t));
+        var lipSupport = Math.Clamp(_length * 0.035, 5.0, 10.0);
+        var lipEdgeMask = Math.Clamp(1.0 - edgeDistance / lipSupport, 0.0, 1.0);
         topZ = InsoleMath.SmoothMax(topZ, rim * lipEdgeMask * lipEdgeMask, 1.2);
 
         topZ += _p.MetatarsalPadHeightMm
@@ -264,65 +259,65 @@ public sealed class InsoleSurfaceModel
                     }
                 case InsoleElementType.RetrocapitalBar:
                     {
-                        if (System.Math.Abs(ax) < 1.0)
+                        if (Math.Abs(ax) < 1.0)
                         {
                             var envelope = (1.0 - ax * ax) * (1.0 - ax * ax);
-                            var ridge = 1.0 - InsoleMath.SmoothRange(0.75, 1.0, System.Math.Abs(ay));
+                            var ridge = 1.0 - InsoleMath.SmoothRange(0.75, 1.0, Math.Abs(ay));
                             topZ += height * envelope * ridge;
                         }
                         break;
                     }
                 case InsoleElementType.HeelLift:
                     {
-                        var apexTravel = System.Math.Clamp(patch.Element.T, 0.15, 0.8);
+                        var apexTravel = Math.Clamp(patch.Element.T, 0.15, 0.8);
                         topZ += height * (1.0 - InsoleMath.SmoothRange(apexTravel - 0.12, apexTravel, t));
                         break;
                     }
                 case InsoleElementType.Relief:
                     {
-                        var distance = System.Math.Sqrt(ax * ax + ay * ay);
-                        padAdditive = System.Math.Max(padAdditive, height * (1.0 - InsoleMath.SmoothRange(0.65, 1.0, distance)));
+                        var distance = Math.Sqrt(ax * ax + ay * ay);
+                        padAdditive = Math.Max(padAdditive, height * (1.0 - InsoleMath.SmoothRange(0.65, 1.0, distance)));
                         break;
                     }
                 case InsoleElementType.AntiValgusBar:
                     {
-                        var span = 1.0 - InsoleMath.SmoothRange(0.8, 1.0, System.Math.Abs(ax));
-                        var lateral = 1.0 - InsoleMath.SmoothRange(0.7, 1.0, System.Math.Abs(ay));
+                        var span = 1.0 - InsoleMath.SmoothRange(0.8, 1.0, Math.Abs(ax));
+                        var lateral = 1.0 - InsoleMath.SmoothRange(0.7, 1.0, Math.Abs(ay));
                         topZ += height * span * lateral;
                         break;
                     }
                 case InsoleElementType.MortonExtension:
                     {
-                        var span = 1.0 - InsoleMath.SmoothRange(0.65, 1.0, System.Math.Abs(ax));
-                        var width = 1.0 - InsoleMath.SmoothRange(0.6, 1.0, System.Math.Abs(ay));
-                        padAdditive = System.Math.Max(padAdditive, height * span * width);
+                        var span = 1.0 - InsoleMath.SmoothRange(0.65, 1.0, Math.Abs(ax));
+                        var width = 1.0 - InsoleMath.SmoothRange(0.6, 1.0, Math.Abs(ay));
+                        padAdditive = Math.Max(padAdditive, height * span * width);
                         break;
                     }
                 case InsoleElementType.HeelHorseshoe:
                     {
-                        var distance = System.Math.Sqrt(ax * ax + ay * ay);
+                        var distance = Math.Sqrt(ax * ax + ay * ay);
                         if (distance < 1.0)
                         {
                             var pressureRing = InsoleMath.SmoothRange(0.45, 0.62, distance) * (1.0 - InsoleMath.SmoothRange(0.85, 1.0, distance));
-                            var lessAbsorbed = 1.0 - InsoleMath.SmoothRange(0.15, 0.55, ax) * (1.0 - InsoleMath.SmoothRange(0.35, 0.65, System.Math.Abs(ay)));
+                            var lessAbsorbed = 1.0 - InsoleMath.SmoothRange(0.15, 0.55, ax) * (1.0 - InsoleMath.SmoothRange(0.35, 0.65, Math.Abs(ay)));
                             topZ += height * pressureRing * lessAbsorbed;
-                            padAdditive = System.Math.Max(padAdditive, height * 0.6 * (1.0 - InsoleMath.SmoothRange(0.3, 0.5, distance)));
+                            padAdditive = Math.Max(padAdditive, height * 0.6 * (1.0 - InsoleMath.SmoothRange(0.3, 0.5, distance)));
                         }
                         break;
                     }
                 case InsoleElementType.KineticWedge:
-                    if (System.Math.Abs(ax) < 1.0 && System.Math.Abs(ay) < 1.0)
+                    if (Math.Abs(ax) < 1.0 && Math.Abs(ay) < 1.0)
                     {
                         var envelope = (1.0 - ax * ax) * (1.0 - ax * ax);
                         var medialOnly = InsoleMath.SmoothRange(-1.0, 0.6, ay * _outline.MedialSign);
-                        var independentColumns = 1.0 - InsoleMath.SmoothRange(0.8, 1.0, System.Math.Abs(ay));
+                        var independentColumns = 1.0 - InsoleMath.SmoothRange(0.8, 1.0, Math.Abs(ay));
                         topZ += height * envelope * independentColumns * medialOnly;
                     }
                     break;
                 case InsoleElementType.MetatarsalOlive:
                     {
                         var spread = 1.0 - 0.45 * InsoleMath.SmoothRange(-0.2, 1.0, ax);
-                        var normalizedY = ay / System.Math.Max(0.30, spread);
+                        var normalizedY = ay / Math.Max(0.30, spread);
                         var distance = ax * ax + normalizedY * normalizedY;
                         if (distance < 1.0)
                             topZ += height * (1.0 - distance) * (1.0 - distance);
@@ -331,32 +326,32 @@ public sealed class InsoleSurfaceModel
             }
         }
 
-        var minThickness = System.Math.Max(1.6, Thickness * 0.65);
+        var minThickness = Math.Max(1.6, Thickness * 0.65);
         var arch = InsoleMath.SmoothRange(0.72, 0.94, t);
-        var localThickness = InsoleMath.Lerp(Thickness, System.Math.Min(Thickness, minThickness), arch);
-        var bottomLocalZ = BottomZ + localThickness + System.Math.Max(0.0, topZ);
+        var localThickness = InsoleMath.Lerp(Thickness, Math.Min(Thickness, minThickness), arch);
+        var bottomLocalZ = BottomZ + localThickness + Math.Max(0.0, topZ);
 
         if (skin > 0.0)
         {
             var skinDepth = SkinDepth(x, y, edgeDistance, skin);
             if (skinDepth > 0.0)
             {
-                bottomLocalZ = System.Math.Max(bottomLocalZ - skinDepth, System.Math.Min(bottomLocalZ, BottomZ + System.Math.Min(MinCoreMm, localThickness)));
+                bottomLocalZ = Math.Max(bottomLocalZ - skinDepth, Math.Min(bottomLocalZ, BottomZ + Math.Min(MinCoreMm, localThickness)));
             }
         }
 
         if (padAdditive > 0.0)
         {
-            var floor = BottomZ + System.Math.Min(1.0, localThickness);
-            bottomLocalZ = System.Math.Min(bottomLocalZ, System.Math.Max(bottomLocalZ - padAdditive, floor));
+            var floor = BottomZ + Math.Min(1.0, localThickness);
+            bottomLocalZ = Math.Min(bottomLocalZ, Math.Max(bottomLocalZ - padAdditive, floor));
         }
 
         return bottomLocalZ;
     }
     private static double ProfileHeight(double angleDeg, double halfWidth, double normalized)
     {
-        if (System.Math.Abs(angleDeg) < 1e-6) return 0.0;
-        var slope = System.Math.Tan(System.Math.Abs(angleDeg) * System.Math.PI / 180.0);
+        if (Math.Abs(angleDeg) < 1e-6) return 0.0;
+        var slope = Math.Tan(Math.Abs(angleDeg) * Math.PI / 180.0);
         var rise = angleDeg > 0.0 ? normalized : 1.0 - normalized;
         return slope * halfWidth * rise;
     }
@@ -364,11 +359,11 @@ public sealed class InsoleSurfaceModel
     private double RetentionLift(double x, double y, double t, double edgeDistance, double crown)
     {
         var lift = crown * (1.0 - InsoleMath.SmoothRange(4.0, 16.0, edgeDistance));
-        var allowance = System.Math.Clamp(_length * 0.06, 10.0, 18.0);
-        var local = System.Math.Clamp(SampleBilinear(_edgeDistance, x, y), 0.0, allowance);
+        var allowance = Math.Clamp(_length * 0.06, 10.0, 18.0);
+        var local = Math.Clamp(SampleBilinear(_edgeDistance, x, y), 0.0, allowance);
         // Circular shoulder: rises from the interior at zero slope towards the edge.
-        var transition = allowance - System.Math.Sqrt(System.Math.Max(0.0, allowance * allowance - (allowance - local) * (allowance - local)));
-        return System.Math.Max(System.Math.Max(0.0, BlendedRelief(x, y, t)) + 1.0 + transition, lift);
+        var transition = allowance - Math.Sqrt(Math.Max(0.0, allowance * allowance - (allowance - local) * (allowance - local)));
+        return Math.Max(Math.Max(0.0, BlendedRelief(x, y, t)) + 1.0 + transition, lift);
     }
 
     private double BlendedRelief(double x, double y, double t)
@@ -380,8 +375,8 @@ public sealed class InsoleSurfaceModel
 
     private double SampleBilinear(double[,] grid, double x, double y)
     {
-        var gx = System.Math.Clamp((x - _field.X0) / _field.Cell, 0.0, _field.Nx - 1.001);
-        var gy = System.Math.Clamp((y - _field.Y0) / _field.Cell, 0.0, _field.Ny - 1.001);
+        var gx = Math.Clamp((x - _field.X0) / _field.Cell, 0.0, _field.Nx - 1.001);
+        var gy = Math.Clamp((y - _field.Y0) / _field.Cell, 0.0, _field.Ny - 1.001);
         var i = (int)gx;
         var j = (int)gy;
         var fx = gx - i;
@@ -456,11 +451,11 @@ public sealed class InsoleSurfaceModel
             var x = field.X(i);
             var t = outline.T(x);
             if (t < 0.03 || t > 0.97) continue;
-            var (lat, med) = outline.ExtentAt(x);
+            var (low, high) = outline.ExtentAt(x);
             for (var j = 0; j < field.Ny; j += 2)
             {
                 var y = field.Y(j);
-                if (y <= lat || y >= med || !field.Covered[i, j]) continue;
+                if (y <= low || y >= high || !field.Covered[i, j]) continue;
                 samples.Add(values[i, j]);
             }
         }
@@ -478,11 +473,11 @@ public sealed class InsoleSurfaceModel
             var a = poly[i];
             var b = poly[(i + 1) % poly.Count];
             var dx = b.X - a.X; var dy = b.Y - a.Y; var len2 = dx * dx + dy * dy;
-            var tt = len2 > 1e-12 ? System.Math.Clamp(((x - a.X) * dx + (y - a.Y) * dy) / len2, 0.0, 1.0) : 0.0;
+            var tt = len2 > 1e-12 ? Math.Clamp(((x - a.X) * dx + (y - a.Y) * dy) / len2, 0.0, 1.0) : 0.0;
             var ex = a.X + tt * dx - x; var ey = a.Y + tt * dy - y;
             if (ex * ex + ey * ey < minSq) minSq = ex * ex + ey * ey;
         }
-        return System.Math.Sqrt(minSq);
+        return Math.Sqrt(minSq);
     }
 
     private sealed class ElementMeta
