@@ -45,27 +45,27 @@ public sealed class InsoleGeneratorEngine : IInsoleGenerator
 
         var warnings = new List<string>();
         var outline = new InsoleOutlineBuilder().Build(heightField, parameters);
-        int templateSyncMedialSign;
+        int medialSign;
         switch (parameters.FootSide)
         {
             case FootSide.Left:
-                templateSyncMedialSign = -1;
+                medialSign = -1;
                 break;
             case FootSide.Right:
-                templateSyncMedialSign = +1;
+                medialSign = +1;
                 break;
             default:
-                templateSyncMedialSign = InsoleSurfaceModel.DetectMedialSign(heightField, outline);
+                medialSign = InsoleSurfaceModel.DetectMedialSign(heightField, outline);
                 break;
         }
-        if (parameters.MirrorMedial) templateSyncMedialSign = -templateSyncMedialSign;
-        outline.SetMedialSign(templateSyncMedialSign);
+        if (parameters.MirrorMedial) medialSign = -medialSign;
+        outline.SetMedialSign(medialSign);
         var anatomicalOutline = outline;
         var templatePts = parameters.ShoeTemplateOutline;
         if (templatePts is not null && templatePts.Count >= 8)
         {
             outline = InsoleOutlineBuilder.FromShoeTemplate(
-                anatomicalOutline, templatePts, templateSyncMedialSign, parameters);
+                anatomicalOutline, templatePts, medialSign, parameters);
             if (parameters.ToeLengthFactor >= 0.995)
             {
                 if (parameters.ShoeTemplateCoverToes)
@@ -81,7 +81,7 @@ public sealed class InsoleGeneratorEngine : IInsoleGenerator
         }
         if (parameters.TargetLengthMm > 50)
             outline = InsoleOutlineBuilder.FitLength(outline, parameters.TargetLengthMm);
-        outline.SetMedialSign(templateSyncMedialSign);
+        outline.SetMedialSign(medialSign);
         progress?.Report(0.45);
 
         var surface = new InsoleSurfaceModel(heightField, outline, parameters);
@@ -89,7 +89,7 @@ public sealed class InsoleGeneratorEngine : IInsoleGenerator
 
         double bevelMm = parameters.BevelEdgeMm > 0.05 ? parameters.BevelEdgeMm : 2.0;
         var solidMesher = new InsoleSolidMesher();
-        var system = solidMesher.Build(outline, surface, bevelMm, parameters.WallFlareDeg);
+        var solid = solidMesher.Build(outline, surface, bevelMm, parameters.WallFlareDeg);
         if (solidMesher.SkippedHoles > 0)
         {
             warnings.Add($"{solidMesher.SkippedHoles} local mesh/outline hole(s) were left open.");
@@ -98,12 +98,12 @@ public sealed class InsoleGeneratorEngine : IInsoleGenerator
         progress?.Report(0.85);
 
         // Tek nihai watertight onarımı.
-        var finalized = MeshWatertightValidator.FinalizeSolid(system, parameters.ThicknessMm);
+        var finalized = MeshWatertightValidator.FinalizeSolid(solid, parameters.ThicknessMm);
 
         var design = new InsoleDesign
         {
             Mesh = finalized,
-            Side = templateSyncMedialSign > 0 ? FootSide.Right : FootSide.Left,
+            Side = medialSign > 0 ? FootSide.Right : FootSide.Left,
             Outline = outline,
             BottomZ = surface.BottomZ,
             TopMaxZ = finalized.Bounds.Max.Z,

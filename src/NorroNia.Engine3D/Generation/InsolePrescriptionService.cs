@@ -168,7 +168,7 @@ public static class InsolePrescriptionService
         }
 
         // Escala de los elementos según la longitud del pie escaneado.
-        double grosor = foot is not null && foot.LengthMm > 50
+        double escala = foot is not null && foot.LengthMm > 50
             ? Math.Clamp(foot.LengthMm / 260, 0.5, 1.2)
             : isChild ? 0.65 : 1.0;
         // Arco deducido de la huella ESCANEADA (mm reales).
@@ -179,29 +179,29 @@ public static class InsolePrescriptionService
             // Para <6 años el pie plano es fisiológico → plataforma mínima y
             // casi plana.
             p.HeelCupDepthMm = 16;
-            string expresion = ExpresionPlataformaPlantar(1.0, 8 * grosor);
+            string expresion = ExpresionPlataformaPlantar(1.0, 8 * escala);
             p.RearfootPostDeg = 0;
             reasons.Add($"Pie plano PEDIÁTRICO (<6 años, FISIOLÓGICO): plataforma media interna casi plana {expresion}SIN corrección agresiva.");
         }
         else if (conditions.HasFlag(FootCondition.PediatricFlatFoot))
         {
             p.HeelCupDepthMm = 20;
-            string expresion = ExpresionPlataformaPlantar(2.5, 12 * grosor);
+            string expresion = ExpresionPlataformaPlantar(2.5, 12 * escala);
             p.RearfootPostDeg = 2;
             reasons.Add($"Pie plano PEDIÁTRICO (6–12 años): refuerzo medial {expresion}Postes de retropié a 2° y copa profunda 20 mm.");
         }
         else if (conditions.HasFlag(FootCondition.FlatFoot))
         {
-            double ventaja = bmi is >= 30 ? 1.5 : 2.0;
+            double elevacionMm = bmi is >= 30 ? 1.5 : 2.0;
             p.HeelCupDepthMm = 16;
-            string expresion = ExpresionPlataformaPlantar(ventaja, 12 * grosor);
+            string expresion = ExpresionPlataformaPlantar(elevacionMm, 12 * escala);
             p.RearfootPostDeg = 2;
             reasons.Add($"Pie plano: refuerzo de la pared MEDIAL {expresion}Copa profunda 16 mm estabilizadora y postes de retropié a 2°.");
         }
 
         if (conditions.HasFlag(FootCondition.CavusFoot))
         {
-            p.LateralArchHeightMm = Math.Round(6 * grosor);
+            p.LateralArchHeightMm = Math.Round(6 * escala);
             p.HeelCupDepthMm = Math.Max(p.HeelCupDepthMm, 14);
             foreDensity = Math.Max(10, foreDensity - 2);
             reasons.Add("Pie cavo: apoyo del arco lateral 6 mm, copa de 14 mm mínimo y antepié más blando; NUNCA valgo forzado.");
@@ -216,8 +216,8 @@ public static class InsolePrescriptionService
             var calce = InsoleElement.CreateDefault(InsoleElementType.KineticWedge);
             calce.T = 0.17;
             calce.U = 0.10;
-            calce.LengthMm = Math.Round(22 * grosor);
-            calce.WidthMm = Math.Round(20 * grosor);
+            calce.LengthMm = Math.Round(22 * escala);
+            calce.WidthMm = Math.Round(20 * escala);
             calce.HeightMm = 2.5;
             elements.Add(calce);
             reasons.Add("Fascitis plantar: calce en tacón y talón más blando para amortiguar el retropié.");
@@ -229,8 +229,8 @@ public static class InsolePrescriptionService
             var padM = InsoleElement.CreateDefault(InsoleElementType.MetatarsalPad);
             padM.T = 0.62;
             padM.U = 0.05;
-            padM.LengthMm = Math.Round(32 * grosor);
-            padM.WidthMm = Math.Round(24 * grosor);
+            padM.LengthMm = Math.Round(32 * escala);
+            padM.WidthMm = Math.Round(24 * escala);
             padM.HeightMm = weight > 90 ? 4 : 5;
             elements.Add(padM);
             reasons.Add($"Metatarsalgia: almohadilla metatarsal de {padM.HeightMm:0} mm sobre los metatarsos centrales.");
@@ -242,8 +242,8 @@ public static class InsolePrescriptionService
             var juanete = InsoleElement.CreateDefault(InsoleElementType.KineticWedge);
             juanete.T = 0.74;
             juanete.U = 0.72;
-            juanete.LengthMm = Math.Round(26 * grosor);
-            juanete.WidthMm = Math.Round(22 * grosor);
+            juanete.LengthMm = Math.Round(26 * escala);
+            juanete.WidthMm = Math.Round(22 * escala);
             juanete.HeightMm = 2;
             elements.Add(juanete);
             reasons.Add("Hallux limitus/valgus (juanete): elemento de 2 mm bajo el primer radio.");
@@ -258,7 +258,7 @@ public static class InsolePrescriptionService
             p.HeelCupDepthMm = Math.Min(p.HeelCupDepthMm, 12);          // copa SUAVE que protege sin "atrapar"
             p.RearfootPostDeg = 0;                                      // postes neutros
             p.ForefootPostDeg = 0;
-            p.MedialArchHeightMm = Math.Min(p.MedialArchHeightMm, 10 * grosor);  // refuerzo medial ≤10 mm
+            p.MedialArchHeightMm = Math.Min(p.MedialArchHeightMm, 10 * escala);  // refuerzo medial ≤10 mm
             p.ScanFidelity = 1;
             heelDensity = Math.Max(12, heelDensity - 12);
             midDensity = Math.Max(10, midDensity - 8);
@@ -287,11 +287,11 @@ public static class InsolePrescriptionService
             Reasons = reasons,
         };
 
-        string ExpresionPlataformaPlantar(double ventaja, double refuerzoMedialMm)
+        string ExpresionPlataformaPlantar(double elevacionMm, double refuerzoMedialMm)
         {
             if (archMmReceta > 2)
             {
-                p.ArchBoostPercent = Math.Round(Math.Clamp(ventaja / archMmReceta * 100, 8, 35));
+                p.ArchBoostPercent = Math.Round(Math.Clamp(elevacionMm / archMmReceta * 100, 8, 35));
                 return $"(+{p.ArchBoostPercent:0} % del arco escaneado = {archMmReceta * p.ArchBoostPercent / 100:0.#} mm sobre el arco escaneado de {archMmReceta:0.#} mm). ";
             }
 

@@ -40,7 +40,7 @@ public class BiomechanicalAnalysisService
         double? heightCm = patient?.HeightCm is > 50 ? patient.HeightCm : null;
         double? bmi = weight is not null && heightCm is not null
             ? weight.Value / Math.Pow(heightCm.Value / 100, 2)
-            : (double?)null;
+            : null;
 
         var result = new Result
         {
@@ -81,14 +81,14 @@ public class BiomechanicalAnalysisService
         }
 
         var conditions = FootCondition.None;
-        var canStudy = patient is { Age: > 0 and < 12 };
+        var isChild = patient is { Age: > 0 and < 12 };
         if (IsPediatricBaseline(foot, patient))
         {
             result.ArchMorphology += " (Baseline Pediátrico)";
         }
         else if (foot.ArchIndex > 0.28)
         {
-            conditions |= canStudy ? FootCondition.PediatricFlatFoot : FootCondition.FlatFoot;
+            conditions |= isChild ? FootCondition.PediatricFlatFoot : FootCondition.FlatFoot;
         }
         else if (foot.ArchIndex is > 0 and < 0.19)
         {
@@ -101,7 +101,7 @@ public class BiomechanicalAnalysisService
         result.Conditions = conditions;
 
         result.RiskLevel = ComputeRiskLevel(foot, result, conditions, bmi, weight, patient);
-        PopulatePrescription(result, foot, conditions, patient, weight, heightCm, canStudy);
+        PopulatePrescription(result, foot, conditions, patient, weight, heightCm, isChild);
         BuildFindings(result, foot, conditions, patient, weight, bmi);
         BuildDiagnosticSummary(result, foot, patient, side, weight);
 
@@ -350,7 +350,7 @@ public class BiomechanicalAnalysisService
             {
                 Category    = "Paciente",
                 Title       = "Arco en desarrollo",
-                Description = $"A los {patient!.Age} años un arco bajo es habitual." + " No se clasifica como pie plano.",
+                Description = $"A los {patient!.Age} años un arco bajo es habitual. No se clasifica como pie plano.",
                 Severity    = "Info",
             });
         }
@@ -396,7 +396,6 @@ public class BiomechanicalAnalysisService
         return ratio switch
         {
             < 0.35           => "Angosto",
-            < 0.40           => "Normal",
             < 0.43           => "Normal",
             _                => "Ancho",
         };
