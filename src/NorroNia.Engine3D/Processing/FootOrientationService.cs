@@ -27,7 +27,7 @@ public sealed class FootOrientationService
 
         int middleAxis = 3 - longestAxis - shortestAxis;
         bool expectedPlantarPrint = sizes[shortestAxis] < sizes[longestAxis] * 0.45d;
-        bool rotateOperation =
+        bool mirroredAxes =
             (longestAxis != 0 || middleAxis != 1) &&
             (longestAxis != 1 || middleAxis != 2) &&
             (longestAxis != 2 || middleAxis != 0);
@@ -35,7 +35,7 @@ public sealed class FootOrientationService
         MapAxes(baseMesh, longestAxis, middleAxis, shortestAxis);
         MapAxes(footOnly, longestAxis, middleAxis, shortestAxis);
 
-        if (rotateOperation)
+        if (mirroredAxes)
         {
             ApplyRotation(baseMesh, static p => new Point3D(p.X, -p.Y, p.Z));
             ApplyRotation(footOnly, static p => new Point3D(p.X, -p.Y, p.Z));
@@ -103,7 +103,7 @@ public sealed class FootOrientationService
 
         const double weldEpsilon = 0.08d;
         var buckets = new Dictionary<(long X, long Y, long Z), int>(mesh.Vertices.Count);
-        var componentByOriginalVertex = new int[mesh.Vertices.Count];
+        var weldedIndex = new int[mesh.Vertices.Count];
         var uniqueVertices = new List<Point3D>();
 
         for (int i = 0; i < mesh.Vertices.Count; i++)
@@ -121,7 +121,7 @@ public sealed class FootOrientationService
                 uniqueVertices.Add(point);
             }
 
-            componentByOriginalVertex[i] = index;
+            weldedIndex[i] = index;
         }
 
         int vertexCount = uniqueVertices.Count;
@@ -138,9 +138,9 @@ public sealed class FootOrientationService
                 a0 >= mesh.Vertices.Count || b0 >= mesh.Vertices.Count || c0 >= mesh.Vertices.Count)
                 continue;
 
-            int a = componentByOriginalVertex[a0];
-            int b = componentByOriginalVertex[b0];
-            int c = componentByOriginalVertex[c0];
+            int a = weldedIndex[a0];
+            int b = weldedIndex[b0];
+            int c = weldedIndex[c0];
             if (a == b || b == c || a == c)
                 continue;
 
@@ -183,7 +183,7 @@ public sealed class FootOrientationService
             if (component.Count < minimumComponentSize)
                 continue;
 
-            var componentBounds = NorroNia.Domain.ValueObjects.Bounds3D.FromPoints(
+            var componentBounds = Bounds3D.FromPoints(
                 component.Select(i => uniqueVertices[i]));
             var sizes = (new[] { componentBounds.SizeX, componentBounds.SizeY, componentBounds.SizeZ })
                 .OrderByDescending(static x => x)
@@ -206,16 +206,16 @@ public sealed class FootOrientationService
         }
 
         if (!bestComponent.Any(static x => x))
-            return RobustBounds(mesh.Clone());
+            return TrimOutliers(mesh.Clone());
 
         var keptOriginals = new bool[mesh.Vertices.Count];
         for (int i = 0; i < keptOriginals.Length; i++)
-            keptOriginals[i] = bestComponent[componentByOriginalVertex[i]];
+            keptOriginals[i] = bestComponent[weldedIndex[i]];
 
-        return RobustBounds(RebuildWithKeptVertices(mesh, keptOriginals));
+        return TrimOutliers(RebuildWithKeptVertices(mesh, keptOriginals));
     }
 
-    private static Mesh3D RobustBounds(Mesh3D mesh)
+    private static Mesh3D TrimOutliers(Mesh3D mesh)
     {
         if (mesh.Vertices.Count < 100 || mesh.TriangleIndices.Count < 3)
             return mesh;
@@ -599,7 +599,7 @@ public sealed class FootOrientationService
         return sorted[lower] * (1d - t) + sorted[upper] * t;
     }
 
-    private static void FlipY(Mesh3D mesh)
+    private static void MirrorX(Mesh3D mesh)
     {
         for (int i = 0; i < mesh.Vertices.Count; i++)
         {
@@ -630,7 +630,7 @@ public sealed class FootOrientationService
         mesh.RecalculateBounds();
     }
 
-    private static void ReverseWinding(Mesh3D mesh)
+    private static void MirrorY(Mesh3D mesh)
     {
         for (int i = 0; i < mesh.Vertices.Count; i++)
         {
@@ -653,27 +653,27 @@ public sealed class FootOrientationService
         double sizeX = bounds.SizeX;
         if (sizeX > 1e-6)
         {
-            double zMin = MeanHeightInBand(footMesh, bounds.Min.X + sizeX * 0.25d, sizeX * 0.04d);
-            double zMax = MeanHeightInBand(footMesh, bounds.Max.X - sizeX * 0.25d, sizeX * 0.04d);
-            if (zMin > zMax * 1.06d)
+            double widthNearMinX = WidthInBand(footMesh, bounds.Min.X + sizeX * 0.25d, sizeX * 0.04d);
+            double widthNearMaxX = WidthInBand(footMesh, bounds.Max.X - sizeX * 0.25d, sizeX * 0.04d);
+            if (widthNearMinX > widthNearMaxX * 1.06d)
                 return true;
-            if (zMax > zMin * 1.06d)
+            if (widthNearMaxX > widthNearMinX * 1.06d)
                 return false;
         }
 
         return IsProbablyPlantarPrint(footMesh);
     }
 
-    private static double MeanHeightInBand(Mesh3D footMesh, double xCenter, double xBandWidth)
+    private static double WidthInBand(Mesh3D footMesh, double xCenter, double xBandWidth)
     {
-        var heights = footMesh.Vertices
+        var ys = footMesh.Vertices
             .Where(v => Math.Abs(v.X - xCenter) <= xBandWidth)
             .Select(static v => v.Y)
-            .OrderBy(static z => z)
+            .OrderBy(static y => y)
             .ToArray();
-        if (heights.Length < 10)
+        if (ys.Length < 10)
             return 0d;
-        return Percentile(heights, 0.98d) - Percentile(heights, 0.02d);
+        return Percentile(ys, 0.98d) - Percentile(ys, 0.02d);
     }
 
     private static bool IsProbablyPlantarPrint(Mesh3D footMesh)
@@ -774,12 +774,12 @@ public sealed class FootOrientationService
 
     private static FootSide DetectSide(Mesh3D footMesh, bool plantarDetected)
     {
-        double heelEigenvector = ComputeHeelEigenvector(footMesh);
+        double midfootAsymmetry = MidfootAsymmetry(footMesh);
         double fallback = IsProbablyHeelHigh(footMesh) ? 1d : -1d;
-        return (heelEigenvector + fallback * 0.6d) >= 0d ? FootSide.Right : FootSide.Left;
+        return (midfootAsymmetry + fallback * 0.6d) >= 0d ? FootSide.Right : FootSide.Left;
     }
 
-    private static double ComputeHeelEigenvector(Mesh3D footMesh)
+    private static double MidfootAsymmetry(Mesh3D footMesh)
     {
         var points = DownsampleByXY(footMesh, 2d);
         if (points.Count < 40)
@@ -788,27 +788,27 @@ public sealed class FootOrientationService
         double minX = points.Min(static p => p.X);
         double rangeX = points.Max(static p => p.X) - minX;
 
-        var heelRegion = points.Where(p =>
+        var midfootRegion = points.Where(p =>
         {
             double relX = (p.X - minX) / rangeX;
             return relX > 0.32d && relX < 0.56d;
         }).ToList();
 
-        if (heelRegion.Count < 20)
+        if (midfootRegion.Count < 20)
             return 0d;
 
-        double minY = heelRegion.Min(static p => p.Y);
-        double maxY = heelRegion.Max(static p => p.Y);
+        double minY = midfootRegion.Min(static p => p.Y);
+        double maxY = midfootRegion.Max(static p => p.Y);
         double centerMidY = (minY + maxY) * 0.5d;
         double halfWidthMid = Math.Max(1d, (maxY - minY) * 0.5d);
 
-        var majorRegion = heelRegion.Where(p =>
+        var majorRegion = midfootRegion.Where(p =>
         {
             double relY = (p.Y - centerMidY) / halfWidthMid;
             return relY > 0.15d && relY < 0.85d;
         }).Select(static p => p.Z).ToList();
 
-        var minorRegion = heelRegion.Where(p =>
+        var minorRegion = midfootRegion.Where(p =>
         {
             double relY = (p.Y - centerMidY) / halfWidthMid;
             return relY < -0.15d && relY > -0.85d;
