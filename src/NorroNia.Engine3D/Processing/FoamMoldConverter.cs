@@ -139,7 +139,7 @@ namespace NorroNia.Engine3D.Processing
                 probes.Add((fLoU, b));
                 probes.Add((fHiU, b));
             }
-            int probed = 0, hollow = 0;
+            int probed = 0, flat = 0;
             foreach (var (a, b) in probes)
             {
                 var key = ((int)Math.Floor(a / 2.0), (int)Math.Floor(b / 2.0));
@@ -150,14 +150,14 @@ namespace NorroNia.Engine3D.Processing
                             if (double.IsNaN(depth) || d > depth) depth = d; // highest point in the 3x3 neighbourhood
                 if (double.IsNaN(depth)) continue;
                 probed++;
-                if (Math.Abs(depth) < 1.5) hollow++; // roof-flat at this probe
+                if (Math.Abs(depth) < 1.5) flat++; // roof-flat at this probe
             }
 
             // Most reachable border probes must read roof-flat.
-            bool hollowGap = probed >= 20 && hollow >= 0.85 * probed;
+            bool flatBorder = probed >= 20 && flat >= 0.85 * probed;
             double plane = totalArea > 0 ? levelCap / totalArea : 0;
             double depthMm = -cavity;
-            bool isMold = plane > 0.20 && depthMm > 8.0 && hollowGap;
+            bool isMold = plane > 0.20 && depthMm > 8.0 && flatBorder;
             return new Detection(isMold, plane, depthMm, up, roofLevel);
         }
 
@@ -217,17 +217,17 @@ namespace NorroNia.Engine3D.Processing
             }
             var groups = kept.GroupBy(t => Find(parent, t.A)).ToList();
             var pts = newVertex.Where(v => Math.Abs(v.Z) < 0.5).ToList();
-            bool trunk = pts.Count > 10;
-            double lU = trunk ? pts.Min(p => p.X) : double.MinValue, hU = trunk ? pts.Max(p => p.X) : double.MaxValue;
-            double lV = trunk ? pts.Min(p => p.Y) : double.MinValue, hV = trunk ? pts.Max(p => p.Y) : double.MaxValue;
+            bool hasRoof = pts.Count > 10;
+            double lU = hasRoof ? pts.Min(p => p.X) : double.MinValue, hU = hasRoof ? pts.Max(p => p.X) : double.MaxValue;
+            double lV = hasRoof ? pts.Min(p => p.Y) : double.MinValue, hV = hasRoof ? pts.Max(p => p.Y) : double.MaxValue;
             List<(int, int, int)>? best = null;
             double bestA = 0;
             foreach (var comp in groups)
             {
-                var comp3 = comp.ToList();
+                var triangles = comp.ToList();
                 double lo = double.MaxValue, hi = double.MinValue, a = 0;
                 double slu = double.MaxValue, shu = double.MinValue, slv = double.MaxValue, shv = double.MinValue;
-                foreach (var t in comp3)
+                foreach (var t in triangles)
                 {
                     var p0 = newVertex[t.A];
                     var p1 = newVertex[t.B];
@@ -240,9 +240,9 @@ namespace NorroNia.Engine3D.Processing
                     shv = Math.Max(shv, Math.Max(p0.Y, Math.Max(p1.Y, p2.Y)));
                     a += Math.Abs((p1.X - p0.X) * (p2.Y - p0.Y) - (p2.X - p0.X) * (p1.Y - p0.Y)) * 0.5;
                 }
-                if (trunk && (slu < lU + 3 || shu > hU - 3 || slv < lV + 3 || shv > hV - 3)) continue;
+                if (hasRoof && (slu < lU + 3 || shu > hU - 3 || slv < lV + 3 || shv > hV - 3)) continue;
                 if (hi - lo < 5) continue;
-                if (a > bestA) { best = comp3; bestA = a; }
+                if (a > bestA) { best = triangles; bestA = a; }
             }
             if (best is null)
                 throw new InvalidOperationException("No surface remains after mold conversion.");
@@ -265,7 +265,7 @@ namespace NorroNia.Engine3D.Processing
 
             result.RecalculateBounds();
             result.RecalculateNormals();
-            depthMm = -(result.Bounds.Min).Z;
+            depthMm = -result.Bounds.Min.Z;
             return result;
         }
 

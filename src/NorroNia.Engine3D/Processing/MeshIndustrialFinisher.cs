@@ -38,8 +38,8 @@ public static class MeshIndustrialFinisher
             var p2 = mesh.Vertices[i2];
 
             var cross = Vector3D.CrossProduct(p1 - p0, p2 - p0);
-            double area2 = cross.Length * 0.5;
-            if (!(area2 < minArea))
+            double area = cross.Length * 0.5;
+            if (!(area < minArea))
             {
                 keepIndices.Add(i0);
                 keepIndices.Add(i1);
@@ -132,9 +132,9 @@ public static class MeshIndustrialFinisher
             int i1 = mesh.TriangleIndices[t + 1];
             int i2 = mesh.TriangleIndices[t + 2];
 
-            int m01 = GetMidpoint(i0, i1, ref positions, ref midpointCache);
-            int m12 = GetMidpoint(i1, i2, ref positions, ref midpointCache);
-            int m20 = GetMidpoint(i2, i0, ref positions, ref midpointCache);
+            int m01 = GetMidpoint(i0, i1, positions, midpointCache);
+            int m12 = GetMidpoint(i1, i2, positions, midpointCache);
+            int m20 = GetMidpoint(i2, i0, positions, midpointCache);
 
             outIndices.AddRange([i0, m01, m20]);
             outIndices.AddRange([i1, m12, m01]);
@@ -468,8 +468,8 @@ public static class MeshIndustrialFinisher
 
     private static int GetMidpoint(
         int a, int b,
-        ref List<Point3D> positions,
-        ref Dictionary<long, int> cache)
+        List<Point3D> positions,
+        Dictionary<long, int> cache)
     {
         long key = a < b ? ((long)a << 32 | (uint)b) : ((long)b << 32 | (uint)a);
         if (cache.TryGetValue(key, out int cached))
