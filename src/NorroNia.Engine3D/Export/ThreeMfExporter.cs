@@ -60,14 +60,14 @@ public sealed class ThreeMfExporter
             var mesh = insole.Mesh;
             mesh.RecalculateBounds();
             var bounds = mesh.Bounds;
-            var parts = new List<(int Id, string Name, Mesh3D Mesh, string ExtruderType, int Density, int ExtruderId)>
+            var parts = new List<(int Id, string Name, Mesh3D Mesh, string Subtype, int Density, int ExtruderId)>
             {
                 (1, insole.Name, mesh, "0", insole.BaseDensityPercent, 1),
             };
 
             double modifierBottomZ = insole.OpenBottom ? Math.Min(bounds.Min.Z + UniformBottomMm, bounds.Max.Z - 0.5) : bounds.Min.Z;
 
-            int extruderId = parts.Count + 1;
+            int partId = parts.Count + 1;
             bool hasComfortLayer = insole.ComfortMesh != null && insole.ComfortBaseMesh != null;
             var comfortBuilder = hasComfortLayer ? new ZoneModifierBuilder(insole.ComfortBaseMesh!) : null;
             foreach (var zone in insole.Zones)
@@ -82,16 +82,16 @@ public sealed class ThreeMfExporter
                 if (modifierMesh == null)
                     continue;
 
-                parts.Add((extruderId++, zone.Name, modifierMesh, "modifier_part", zone.DensityPercent, 0));
+                parts.Add((partId++, zone.Name, modifierMesh, "modifier_part", zone.DensityPercent, 0));
             }
 
             if (insole.EngravingPatch != null)
-                parts.Add((extruderId++, "Engraving", insole.EngravingPatch, "modifier_part", 100, 0));
+                parts.Add((partId++, "Engraving", insole.EngravingPatch, "modifier_part", 100, 0));
 
             if (hasComfortLayer)
-                parts.Add((extruderId++, "Comfort", insole.ComfortMesh!, "modifier_part", insole.ComfortDensityPercent, 0));
+                parts.Add((partId++, "Comfort", insole.ComfortMesh!, "modifier_part", insole.ComfortDensityPercent, 0));
             if (insole.EngravingMesh != null)
-                parts.Add((extruderId++, "EngravingText", insole.EngravingMesh, "negative_part", 0, 0));
+                parts.Add((partId++, "EngravingText", insole.EngravingMesh, "negative_part", 0, 0));
 
             WriteEntry(zip, outerModelRel.TrimStart('/'), BuildObjectModel(parts.Select(part => (part.Id, part.Mesh)).ToList()));
 
@@ -109,10 +109,10 @@ public sealed class ThreeMfExporter
             const double InstanceSpreadFactor = 1.2;
             double instanceX = bedXMm * 0.5 + i * bedXMm * InstanceSpreadFactor;
             double instanceY = bedYMm * 0.5;
-            double posX = instanceX - (cx * 0.7071067811865476 - cy * 0.7071067811865476);
-            double posY = instanceY - (cx * 0.7071067811865476 + cy * 0.7071067811865476);
-            double posZ = -bounds.Min.Z;
             const double Cos45 = 0.7071067811865476;
+            double posX = instanceX - (cx * Cos45 - cy * Cos45);
+            double posY = instanceY - (cx * Cos45 + cy * Cos45);
+            double posZ = -bounds.Min.Z;
             string transform = F($"{Cos45} {Cos45} 0 {-Cos45} {Cos45} 0 0 0 1 {posX} {posY} {posZ}");
 
             buildItemsXml.AppendLine($"  <item objectid=\"{outerObjectId}\" p:UUID=\"{Guid.NewGuid()}\" transform=\"{transform}\" partnumber=\"0\" printable=\"1\" />");
@@ -120,7 +120,7 @@ public sealed class ThreeMfExporter
             assembleXml.AppendLine($"    <assemble_item object_id=\"{outerObjectId}\" instance_id=\"0\" transform=\"{transform}\" offset=\"0 0 0\"/>");
 
             modelSettingsXml.AppendLine($"  <object id=\"{outerObjectId}\">");
-            modelSettingsXml.AppendLine($"    <metadata type=\"object\" key=\"name\" value=\"{Sec(insole.Name)}\"/>");
+            modelSettingsXml.AppendLine($"    <metadata type=\"object\" key=\"name\" value=\"{XmlEscape(insole.Name)}\"/>");
             modelSettingsXml.AppendLine("    <metadata type=\"object\" key=\"extruder\" value=\"\"/>");
             modelSettingsXml.AppendLine($"    <metadata type=\"object\" key=\"sparse_infill_density\" value=\"{insole.BaseDensityPercent}\"/>");
             modelSettingsXml.AppendLine($"    <metadata type=\"object\" key=\"sparse_infill_pattern\" value=\"{insole.InfillPattern}\"/>");
@@ -140,12 +140,12 @@ public sealed class ThreeMfExporter
 
             foreach (var part in parts)
             {
-                modelSettingsXml.AppendLine($"    <part id=\"{part.Id}\" subtype=\"{part.ExtruderType}\">");
-                modelSettingsXml.AppendLine($"      <metadata key=\"name\" value=\"{Sec(part.Name)}\"/>");
+                modelSettingsXml.AppendLine($"    <part id=\"{part.Id}\" subtype=\"{part.Subtype}\">");
+                modelSettingsXml.AppendLine($"      <metadata key=\"name\" value=\"{XmlEscape(part.Name)}\"/>");
                 modelSettingsXml.AppendLine($"      <metadata key=\"matrix\" value=\"1 0 0 0 0 1 0 0 0 0 1 0 0 0 0 1\"/>");
                 if (part.ExtruderId > 0)
                     modelSettingsXml.AppendLine($"      <metadata key=\"extruder\" value=\"{part.ExtruderId}\"/>");
-                if (part.ExtruderType == "modifier_part")
+                if (part.Subtype == "modifier_part")
                 {
                     modelSettingsXml.AppendLine($"      <metadata key=\"sparse_infill_density\" value=\"{part.Density}\"/>");
                     modelSettingsXml.AppendLine($"      <metadata key=\"sparse_infill_pattern\" value=\"{insole.InfillPattern}\"/>");
@@ -157,7 +157,7 @@ public sealed class ThreeMfExporter
 
             platesXml.AppendLine("  <plate>");
             platesXml.AppendLine($"    <metadata key=\"plater_id\" value=\"{i + 1}\"/>");
-            platesXml.AppendLine($"    <metadata key=\"plater_name\" value=\"{Sec(insole.Name)}\"/>");
+            platesXml.AppendLine($"    <metadata key=\"plater_name\" value=\"{XmlEscape(insole.Name)}\"/>");
             platesXml.AppendLine("    <metadata key=\"locked\" value=\"false\"/>");
             platesXml.AppendLine("    <model_instance>");
             platesXml.AppendLine($"      <metadata key=\"object_id\" value=\"{outerObjectId}\"/>");
@@ -264,6 +264,6 @@ public sealed class ThreeMfExporter
     private static string F(FormattableString s) => s.ToString(InvariantCulture);
 
     /// <summary>XML-escapet tekst voor attribuutwaarden.</summary>
-    private static string Sec(string s) => System.Security.SecurityElement.Escape(s) ?? "";
+    private static string XmlEscape(string s) => System.Security.SecurityElement.Escape(s) ?? "";
     private static readonly CultureInfo InvariantCulture = CultureInfo.InvariantCulture;
 }
