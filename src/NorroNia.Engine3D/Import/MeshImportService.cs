@@ -27,13 +27,13 @@ public sealed class MeshImportService : IMeshImportService
             ".obj" => LoadObj(filePath),
             ".ply" => LoadPly(filePath),
             ".glb" => LoadGlb(filePath),
-            ".3mf" => LoadEmbThreeMf(filePath),
+            ".3mf" => LoadThreeMf(filePath),
             ".model" => ThreeMfReader.LoadMainMesh(filePath),
             _ => throw new NotSupportedException($"Unsupported mesh format: {extension}")
         };
     }
 
-    private Mesh3D LoadEmbThreeMf(string filePath)
+    private Mesh3D LoadThreeMf(string filePath)
     {
         using var archive = ZipFile.OpenRead(filePath);
         var entry = archive.Entries
@@ -55,7 +55,7 @@ public sealed class MeshImportService : IMeshImportService
 
     private static Mesh3D LoadGlb(string filePath)
     {
-        (byte[] Bytes, int BinOffset, JsonElement Root, JsonElement Accessors, JsonElement BufferViews, Mesh3D Mesh, JsonElement Nodes) state = default;
+        GlbState state = default;
         state.Bytes = File.ReadAllBytes(filePath);
         if (state.Bytes.Length < 20 || BitConverter.ToUInt32(state.Bytes, 0) != 0x46546C67)
         {
@@ -321,7 +321,7 @@ public sealed class MeshImportService : IMeshImportService
                     inHeader = false;
                     if (isBinary)
                     {
-                        throw new NotSupportedException("Binary .ply is not yet supported in this phase.");
+                        throw new NotSupportedException("Binary .ply is not supported.");
                     }
                 }
             }
@@ -373,7 +373,7 @@ public sealed class MeshImportService : IMeshImportService
         }
     }
 
-    private static (int ByteOffset, int Stride, int Count, int ComponentType) GetAccessor(int index, ref (byte[] Bytes, int BinOffset, JsonElement Root, JsonElement Accessors, JsonElement BufferViews, Mesh3D Mesh, JsonElement Nodes) state)
+    private static (int ByteOffset, int Stride, int Count, int ComponentType) GetAccessor(int index, ref GlbState state)
     {
         var accessor = state.Accessors[index];
         var view = state.BufferViews[accessor.GetProperty("bufferView").GetInt32()];
@@ -388,7 +388,7 @@ public sealed class MeshImportService : IMeshImportService
             accessor.GetProperty("componentType").GetInt32());
     }
 
-    private static void AppendGltfNode(int nodeIndex, Matrix3D parent, int depth, ref (byte[] Bytes, int BinOffset, JsonElement Root, JsonElement Accessors, JsonElement BufferViews, Mesh3D Mesh, JsonElement Nodes) state)
+    private static void AppendGltfNode(int nodeIndex, Matrix3D parent, int depth, ref GlbState state)
     {
         if (depth > 32)
         {
@@ -411,22 +411,18 @@ public sealed class MeshImportService : IMeshImportService
         }
     }
 
-    private static void AppendGltfMesh(int meshIndex, Matrix3D transform, ref (byte[] Bytes, int BinOffset, JsonElement Root, JsonElement Accessors, JsonElement BufferViews, Mesh3D Mesh, JsonElement Nodes) state)
+    private static void AppendGltfMesh(int meshIndex, Matrix3D transform, ref GlbState state)
     {
-        var mesh = state.Root.GetProperty("meshes");
-        mesh = mesh[meshIndex];
-        mesh = mesh.GetProperty("primitives");
+        var primitives = state.Root.GetProperty("meshes")[meshIndex].GetProperty("primitives");
 
-        foreach (var primitive in mesh.EnumerateArray())
+        foreach (var primitive in primitives.EnumerateArray())
         {
             if (primitive.TryGetProperty("mode", out var mode) && mode.GetInt32() != 4)
             {
                 continue;
             }
 
-            mesh = primitive.GetProperty("attributes");
-            mesh = mesh.GetProperty("POSITION");
-            var position = GetAccessor(mesh.GetInt32(), ref state);
+            var position = GetAccessor(primitive.GetProperty("attributes").GetProperty("POSITION").GetInt32(), ref state);
             var baseVertex = state.Mesh.Vertices.Count;
             var stride = position.Stride > 0 ? position.Stride : 12;
             for (var i = 0; i < position.Count; i++)
@@ -501,5 +497,17 @@ public sealed class MeshImportService : IMeshImportService
         }
 
         return transform;
+    }
+
+    /// <summary>Estado de la lectura de un GLB: el fichero, su JSON y la malla que se va llenando.</summary>
+    private struct GlbState
+    {
+        public byte[] Bytes;
+        public int BinOffset;
+        public JsonElement Root;
+        public JsonElement Accessors;
+        public JsonElement BufferViews;
+        public Mesh3D Mesh;
+        public JsonElement Nodes;
     }
 }
