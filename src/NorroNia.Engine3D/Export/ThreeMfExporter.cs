@@ -10,9 +10,9 @@ using System.Collections.Generic;
 namespace NorroNia.Engine3D.Export;
 
 /// <summary>
-/// Exporteert zolen als een 3MF-project voor Bambu Studio. Elke zool wordt een
-/// object op een eigen plaat; elke infill-zone wordt een apart modifier-onderdeel
-/// met eigen metadata "sparse_infill_density" in model_settings.config.
+/// Exporta plantillas como proyecto 3MF de Bambu Studio. Cada plantilla es un
+/// objeto en su propia placa; cada zona de relleno es una pieza modificadora aparte
+/// con su propio "sparse_infill_density" en model_settings.config.
 /// </summary>
 public sealed class ThreeMfExporter
 {
@@ -104,7 +104,7 @@ public sealed class ThreeMfExporter
             objectsXml.AppendLine("    </components>");
             objectsXml.AppendLine("  </object>");
 
-            // Elke zool komt op een eigen plaat, 45° gedraaid rond het midden van de plaat.
+            // Cada plantilla va en su propia placa, girada 45° en torno al centro de la placa.
             double cx = (bounds.Min.X + bounds.Max.X) * 0.5, cy = (bounds.Min.Y + bounds.Max.Y) * 0.5;
             const double InstanceSpreadFactor = 1.2;
             double instanceX = bedXMm * 0.5 + i * bedXMm * InstanceSpreadFactor;
@@ -221,7 +221,7 @@ public sealed class ThreeMfExporter
         return sb.ToString();
     }
 
-    /// <summary>Gesloten kubus van 12 driehoeken.</summary>
+    /// <summary>Caja cerrada de 12 triángulos.</summary>
     private static Mesh3D BuildBox(double x0, double y0, double z0, double x1, double y1, double z1)
     {
         var mesh = new Mesh3D();
@@ -263,7 +263,7 @@ public sealed class ThreeMfExporter
     private static string F(double value) => value.ToString("0.######", InvariantCulture);
     private static string F(FormattableString s) => s.ToString(InvariantCulture);
 
-    /// <summary>XML-escapet tekst voor attribuutwaarden.</summary>
+    /// <summary>Escapa el texto para valores de atributos XML.</summary>
     private static string XmlEscape(string s) => System.Security.SecurityElement.Escape(s) ?? "";
     private static readonly CultureInfo InvariantCulture = CultureInfo.InvariantCulture;
 }

@@ -2,42 +2,42 @@ using NorroNia.Domain;
 
 namespace NorroNia.Engine3D.Generation;
 
-/// <summary>Ayaktan ölçülen metrikler. Ölçüler ayak düzleminde milimetre, alanlar santimetre karedir.</summary>
+/// <summary>Medidas tomadas del pie. Las longitudes, en milímetros sobre el plano del pie; las áreas, en centímetros cuadrados.</summary>
 public sealed class FootMeasurements
 {
-    /// <summary>Kemer sınıflandırmasında kullanılan Arch Index eşikleri.</summary>
+    /// <summary>Umbrales del índice del arco para clasificar la huella.</summary>
     public const double ClearlyHighArch = 0.19;
     public const double ClearlyLowArch = 0.28;
 
-    /// <summary>Ayak uzunluğu (mm).</summary>
+    /// <summary>Largo del pie (mm).</summary>
     public double LengthMm { get; init; }
-    /// <summary>Metatars (top) genişliği (mm).</summary>
+    /// <summary>Ancho en las cabezas metatarsales (mm).</summary>
     public double BallWidthMm { get; init; }
-    /// <summary>Topuk genişliği (mm).</summary>
+    /// <summary>Ancho del talón (mm).</summary>
     public double HeelWidthMm { get; init; }
-    /// <summary>Kemer yüksekliği (mm).</summary>
+    /// <summary>Altura del arco (mm).</summary>
     public double ArchHeightMm { get; init; }
-    /// <summary>Arch Index.</summary>
+    /// <summary>Índice del arco.</summary>
     public double ArchIndex { get; init; }
-    /// <summary>Topuk bölgesi temas alanı (cm²).</summary>
+    /// <summary>Área de contacto del retropié (cm²).</summary>
     public double RearContactCm2 { get; init; }
-    /// <summary>Orta ayak bölgesi temas alanı (cm²).</summary>
+    /// <summary>Área de contacto del mediopié (cm²).</summary>
     public double MidContactCm2 { get; init; }
-    /// <summary>Ön ayak (metatars) bölgesi temas alanı (cm²).</summary>
+    /// <summary>Área de contacto del antepié (cm²).</summary>
     public double ForeContactCm2 { get; init; }
-    /// <summary>Toplam temas alanı (cm²).</summary>
+    /// <summary>Área de contacto total (cm²).</summary>
     public double TotalContactCm2 => RearContactCm2 + MidContactCm2 + ForeContactCm2;
-    /// <summary>Medial teması yüzde olarak (0–100).</summary>
+    /// <summary>Contacto medial en porcentaje (0–100).</summary>
     public double MedialContactPercent { get; init; }
-    /// <summary>Temas alanı merkezi X (mm).</summary>
+    /// <summary>Centro del área de contacto, X (mm).</summary>
     public double ContactCenterXMm { get; init; }
-    /// <summary>Temas alanı merkezi Y (mm).</summary>
+    /// <summary>Centro del área de contacto, Y (mm).</summary>
     public double ContactCenterYMm { get; init; }
 
-    /// <summary>ArchIndex'ten kemer sınıfını türetir.</summary>
+    /// <summary>Clase de huella según el índice del arco.</summary>
     public string ArchType => DescribeArch(ArchIndex);
 
-    /// <summary>Arch Index'ten kemer sınıflandırması.</summary>
+    /// <summary>Clasificación de la huella por el índice del arco.</summary>
     public static string DescribeArch(double index)
     {
         if (index <= 0) return Str.ArchNoData;

@@ -6,52 +6,52 @@ using NorroNia.Domain.ValueObjects;
 
 namespace NorroNia.Engine3D.Generation;
 
-/// <summary>Tabanlık metrikleri.</summary>
+/// <summary>Medidas de la plantilla.</summary>
 public sealed class InsoleMeasurements
 {
-    /// <summary>Uzunluk (mm).</summary>
+    /// <summary>Largo (mm).</summary>
     public double LengthMm { get; init; }
-    /// <summary>Genişlik (mm).</summary>
+    /// <summary>Ancho (mm).</summary>
     public double WidthMm { get; init; }
-    /// <summary>Zirve yükseklik (mm).</summary>
+    /// <summary>Altura máxima (mm).</summary>
     public double HeightMm { get; init; }
-    /// <summary>Topuk kalınlığı (mm).</summary>
+    /// <summary>Grosor en el talón (mm).</summary>
     public double HeelThicknessMm { get; init; }
-    /// <summary>Kemer kalınlığı (mm).</summary>
+    /// <summary>Grosor en el arco (mm).</summary>
     public double ArchThicknessMm { get; init; }
-    /// <summary>Ön ayak kalınlığı (mm).</summary>
+    /// <summary>Grosor en el antepié (mm).</summary>
     public double ForefootThicknessMm { get; init; }
-    /// <summary>Topuk yuvası yüksekliği (mm).</summary>
+    /// <summary>Altura de la copa de talón (mm).</summary>
     public double HeelCupHeightMm { get; init; }
-    /// <summary>Hacim (cm³).</summary>
+    /// <summary>Volumen (cm³).</summary>
     public double VolumeCm3 { get; init; }
-    /// <summary>Katı TPU gramajı = VolumeCm3 × 1.21.</summary>
+    /// <summary>Gramos de TPU macizo = VolumeCm3 × 1,21.</summary>
     public double SolidTpuGrams => VolumeCm3 * 1.21;
 }
 
-/// <summary>InsoleGeneratorEngine.Design çıktısı.</summary>
+/// <summary>Resultado de InsoleGeneratorEngine.Design.</summary>
 public sealed class InsoleDesign
 {
-    /// <summary>Watertight katı mesh.</summary>
+    /// <summary>Malla sólida y estanca.</summary>
     public required Mesh3D Mesh { get; init; }
-    /// <summary>Sol/sağ ayak.</summary>
+    /// <summary>Pie izquierdo o derecho.</summary>
     public required FootSide Side { get; init; }
-    /// <summary>Tabanlık dış çizgisi.</summary>
+    /// <summary>Contorno de la plantilla.</summary>
     public required InsoleOutline Outline { get; init; }
-    /// <summary>Taban yüzeyinin zemin Z'si (mm).</summary>
+    /// <summary>Z de la suela, sobre el suelo (mm).</summary>
     public required double BottomZ { get; init; }
-    /// <summary>Tepe yüzeyinin en yüksek Z'si (mm).</summary>
+    /// <summary>Z más alta de la cara superior (mm).</summary>
     public required double TopMaxZ { get; init; }
-    /// <summary>Ayaktan ölçülen metrikler.</summary>
+    /// <summary>Medidas tomadas del pie.</summary>
     public FootMeasurements Foot { get; init; } = new();
-    /// <summary>Tabanlık metrikleri.</summary>
+    /// <summary>Medidas de la plantilla.</summary>
     public InsoleMeasurements Insole { get; init; } = new();
-    /// <summary>Üretim uyarıları.</summary>
+    /// <summary>Avisos de fabricación.</summary>
     public List<string> Warnings { get; init; } = [];
-    /// <summary>Katı tabanlığı verilen yükseklikte (mm) taban ve üst katman olarak iki ayrı
-    /// watertight katıya böler.</summary>
+    /// <summary>Divide la plantilla sólida a la altura dada (mm) en dos sólidos estancos:
+    /// la base y la capa superior.</summary>
     public required Func<double, (Mesh3D Bottom, Mesh3D TopLayer)> SplitTopLayer { get; init; }
 
-    /// <summary>Ayak düzlemindeki (x, y) noktasını dış çizginin anatomik koordinatlarına çevirir.</summary>
+    /// <summary>Pasa el punto (x, y) del plano del pie a las coordenadas anatómicas del contorno.</summary>
     public (double T, double U) ToAnatomical(double x, double y) => (Outline.T(x), Outline.U(x, y));
 }

@@ -10,18 +10,18 @@ using NorroNia.Engine3D.Processing;
 namespace NorroNia.Engine3D.Generation;
 
 /// <summary>
-/// Ayak taramasından katı tabanlık tasarımı üreten motor.</summary>
+/// Motor que genera el diseño de la plantilla sólida a partir del escaneo del pie.</summary>
 public sealed class InsoleGeneratorEngine : IInsoleGenerator
 {
     private readonly FootOrientationService _orientation = new();
 
-    /// <summary>Tasarımı üretir ve yalnızca katı mesh'i döndürür.</summary>
+    /// <summary>Genera el diseño y devuelve sólo la malla sólida.</summary>
     public Mesh3D Generate(Mesh3D footScan, InsoleParameters parameters,
         IProgress<double>? progress = null)
         => Design(footScan, parameters, progress).Mesh;
 
-    /// <summary>Ayağı yönlendirir, yükseklik haritası ve dış çizgiyi çıkarır, katı tabanlığı
-    /// inşa edip onarır ve ölçüleriyle birlikte döndürür.</summary>
+    /// <summary>Orienta el pie, saca el campo de alturas y el contorno, construye y repara la
+    /// plantilla sólida y la devuelve con sus medidas.</summary>
     public InsoleDesign Design(Mesh3D footScan, InsoleParameters parameters,
         IProgress<double>? progress = null)
     {
@@ -97,7 +97,7 @@ public sealed class InsoleGeneratorEngine : IInsoleGenerator
 
         progress?.Report(0.85);
 
-        // Tek nihai watertight onarımı.
+        // Una única reparación final para dejarla estanca.
         var finalized = MeshWatertightValidator.FinalizeSolid(solid, parameters.ThicknessMm);
 
         var design = new InsoleDesign
@@ -146,8 +146,8 @@ public sealed class InsoleGeneratorEngine : IInsoleGenerator
         footOnly.RecalculateNormals();
     }
 
-    /// <summary>Mesh'in Y eksenine göre aynalanmış kopyasını döndürür; üçgen sarım yönü
-    /// korunacak şekilde indeksler yer değiştirir.</summary>
+    /// <summary>Devuelve una copia de la malla reflejada respecto al eje Y; los índices se
+    /// intercambian para conservar el sentido de giro de los triángulos.</summary>
     public static Mesh3D MirrorY(Mesh3D mesh)
     {
         var copy = mesh.Clone();

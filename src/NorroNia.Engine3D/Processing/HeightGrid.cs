@@ -4,12 +4,12 @@ using NorroNia.Domain.Entities;
 namespace NorroNia.Engine3D.Processing;
 
 /// <summary>
-/// Regelmaessiges XY-Hoehengitter der Ober- oder Unterseite eines Modells.
-/// Zellen ohne Treffer enthalten NaN.
+/// Rejilla regular de alturas en XY de la cara superior o inferior de un modelo.
+/// Las celdas sin triángulo quedan en NaN.
 /// </summary>
 public sealed class HeightGrid
 {
-    /// <summary>Gitterursprung, Zellgroesse und Zellanzahl.</summary>
+    /// <summary>Origen de la rejilla, tamaño y número de celdas.</summary>
     public double X0 { get; }
     public double Y0 { get; }
     public double Cell { get; }
@@ -27,7 +27,7 @@ public sealed class HeightGrid
         _z = Enumerable.Repeat(double.NaN, nx * ny).ToArray();
     }
 
-    /// <summary>Hoehe der Zelle, in der (x, y) liegt; NaN ausserhalb des Gitters.</summary>
+    /// <summary>Altura de la celda que contiene (x, y); NaN fuera de la rejilla.</summary>
     public double At(double x, double y)
     {
         var i = (int)Math.Floor((x - X0) / Cell);
@@ -36,7 +36,7 @@ public sealed class HeightGrid
         return _z[j * Nx + i];
     }
 
-    /// <summary>Obere oder untere Seite des um <paramref name="shift"/> verschobenen Modells rasterisieren.</summary>
+    /// <summary>Rasteriza la cara superior o inferior del modelo desplazado en <paramref name="shift"/>.</summary>
     public static HeightGrid Build(Mesh3D mesh, bool upper, Vector3D shift, double cell = 1.0)
     {
         mesh.RecalculateBounds();
@@ -58,10 +58,10 @@ public sealed class HeightGrid
             if (normal.Length < 1e-12) continue;
             var nz = normal.Z / normal.Length;
 
-            // Oberseite: nach oben, Unterseite: nach unten orientierte Dreiecke
+            // Cara superior: triángulos orientados hacia arriba; inferior: hacia abajo
             if (upper ? nz < 0.2 : nz > -0.2) continue;
 
-            // Baryzentrische Interpolation in der XY-Ebene
+            // Interpolación baricéntrica en el plano XY
             var denom = (c.Y - d.Y) * (a.X - d.X) + (d.X - c.X) * (a.Y - d.Y);
             if (Math.Abs(denom) < 1e-12) continue;
 
@@ -95,8 +95,8 @@ public sealed class HeightGrid
     }
 
     /// <summary>
-    /// Verschiebung, die das Modell auf X = 0 und Z = 0 legt und in Y auf den
-    /// Median der Fersenpunkte (hinterste 40 mm, unterste 15 mm) zentriert.
+    /// Desplazamiento que lleva el modelo a X = 0 y Z = 0 y lo centra en Y en la
+    /// mediana de los puntos del talón (los 40 mm de atrás, los 15 mm de abajo).
     /// </summary>
     public static Vector3D HeelAlign(Mesh3D mesh)
     {

@@ -4,16 +4,16 @@ using NorroNia.Domain.Entities;
 namespace NorroNia.Engine3D.Processing;
 
 /// <summary>
-/// Rasterisierung der Fussunterseite auf ein regelmaessiges XY-Raster.
+/// Rasterizado de la planta del pie en una rejilla regular en XY.
 ///
-/// - Hoehe = kleinster Z-Wert des Fusses in jeder XY-Zelle
-/// - es zaehlt nur die Oberflaeche, die von unten sichtbar ist
-/// - die Dreiecke des Fussmodells werden in XY rasterisiert; jeder Gitterpunkt
-///   im Dreieck liefert die (interpolierte) Unterseitenhoehe
+/// - altura = la Z más baja del pie en cada celda XY
+/// - sólo cuenta la superficie que se ve desde abajo
+/// - los triángulos del pie se rasterizan en XY; cada nodo de la rejilla dentro
+///   del triángulo recibe la altura (interpolada) de la planta
 /// </summary>
 public sealed class PlantarHeightField
 {
-    /// <summary>Rasterdaten — Gitter und H&#246;hen.</summary>
+    /// <summary>Datos del rasterizado: rejilla y alturas.</summary>
     public int Nx { get; }
     public int Ny { get; }
     public double X0 { get; }
@@ -29,7 +29,7 @@ public sealed class PlantarHeightField
         Covered = new bool[nx, ny];
     }
 
-    /// <summary>Hoehenfeld aus dem (standardisierten) Fussmodell bauen.</summary>
+    /// <summary>Construye el campo de alturas a partir del pie (ya orientado).</summary>
     public static PlantarHeightField Build(Mesh3D foot, double cellMm, double paddingMm)
     {
         foot.RecalculateBounds();
@@ -54,7 +54,7 @@ public sealed class PlantarHeightField
             field.RasterTriangle(a, b, c);
         }
 
-        // Zellen ohne Belag = keine gueltige Unterseite (NaN)
+        // Celdas sin triángulo = sin planta válida (NaN)
         for (var i = 0; i < nx; i++)
             for (var j = 0; j < ny; j++)
             {
@@ -68,7 +68,7 @@ public sealed class PlantarHeightField
 
     private void RasterTriangle(Point3D a, Point3D b, Point3D c)
     {
-        // Bounding-Box in Zellen
+        // Caja envolvente en celdas
         var minX = Math.Min(a.X, Math.Min(b.X, c.X));
         var maxX = Math.Max(a.X, Math.Max(b.X, c.X));
         var minY = Math.Min(a.Y, Math.Min(b.Y, c.Y));
@@ -80,7 +80,7 @@ public sealed class PlantarHeightField
         var j1 = Math.Min(Ny - 1, (int)Math.Floor((maxY - Y0) / Cell));
         if (i0 > i1 || j0 > j1)
         {
-            // Dreieck zwischen Zentren (sehr duenn) — Mittelpunkt rasterisieren
+            // Triángulo entre nodos (muy fino): se rasteriza su centro
             var ci = (int)Math.Round((((a.X + b.X + c.X) / 3) - X0) / Cell);
             var cj = (int)Math.Round((((a.Y + b.Y + c.Y) / 3) - Y0) / Cell);
             if (ci >= 0 && cj >= 0 && ci < Nx && cj < Ny)
@@ -91,9 +91,9 @@ public sealed class PlantarHeightField
             return;
         }
 
-        // Barycentrische Interpolation in der XY-Ebene
+        // Interpolación baricéntrica en el plano XY
         var denom = (b.Y - c.Y) * (a.X - c.X) + (c.X - b.X) * (a.Y - c.Y);
-        if (Math.Abs(denom) < 1e-12) return; // entartetes Dreieck
+        if (Math.Abs(denom) < 1e-12) return; // triángulo degenerado
 
         for (var i = i0; i <= i1; i++)
         {
