@@ -27,14 +27,14 @@ public class ScanRecord
 /// <summary>Línea del registro de actividad.</summary>
 public class AccessLogEntry
 {
-    public System.Guid Id { get; set; } = System.Guid.NewGuid();
-    public System.DateTime Time { get; set; } = System.DateTime.Now;
-    public System.Guid? UserId { get; set; }
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public DateTime Time { get; set; } = DateTime.Now;
+    public Guid? UserId { get; set; }
     public string UserName { get; set; } = string.Empty;
     public string Action { get; set; } = string.Empty;
     /// <summary>Ficha a la que se refiere, o null.</summary>
-    public System.Guid? PatientId { get; set; }
+    public Guid? PatientId { get; set; }
     public string PatientName { get; set; } = string.Empty;
     public string Detail { get; set; } = string.Empty;
-    public string Computer { get; set; } = System.Environment.MachineName;
+    public string Computer { get; set; } = Environment.MachineName;
 }

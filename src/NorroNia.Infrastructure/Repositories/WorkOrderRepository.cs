@@ -45,7 +45,7 @@ public class WorkOrderRepository : IWorkOrderRepository
 
         order.UpdatedAt = DateTime.Now;
         var patient = order.Patient;
-        order.Patient = null!;
+        order.Patient = null;
         db.WorkOrders.Add(order);
         await db.SaveChangesAsync();
         order.Patient = patient;
@@ -59,7 +59,7 @@ public class WorkOrderRepository : IWorkOrderRepository
 
         order.UpdatedAt = DateTime.Now;
         var patient = order.Patient;
-        order.Patient = null!;
+        order.Patient = null;
         db.WorkOrders.Update(order);
         await db.SaveChangesAsync();
         order.Patient = patient;
