@@ -151,16 +151,16 @@ public static class InsolePrescriptionService
             {
                 reasons.Add("En menores de 6 años el pie PLANO es FISIOLÓGICO: se descarta soporte pediátrico por la huella.");
             }
-            else if (foot.ArchIndex > 0.28 && !conditions.HasFlag(FootCondition.CavusFoot))
+            else if (foot.ArchIndex > FootMeasurements.ClearlyLowArch && !conditions.HasFlag(FootCondition.CavusFoot))
             {
                 conditions |= isChild ? FootCondition.PediatricFlatFoot : FootCondition.FlatFoot;
             }
-            else if (foot.ArchIndex < 0.19 && !conditions.HasFlag(FootCondition.FlatFoot) && !pediatricFlat)
+            else if (foot.ArchIndex < FootMeasurements.ClearlyHighArch && !conditions.HasFlag(FootCondition.FlatFoot) && !pediatricFlat)
             {
                 conditions |= FootCondition.CavusFoot;
             }
             reasons.Add($"Huella escaneada: índice del arco {foot.ArchIndex:0.000} → {foot.ArchType.ToLowerInvariant()}.");
-            if ((foot.ArchIndex is > 0.26 and <= 0.28 || foot.ArchIndex is >= 0.19 and < 0.21)
+            if ((foot.ArchIndex is > 0.26 and <= FootMeasurements.ClearlyLowArch || foot.ArchIndex is >= FootMeasurements.ClearlyHighArch and < 0.21)
                 && !conditions.HasFlag(FootCondition.FlatFoot) && !conditions.HasFlag(FootCondition.CavusFoot))
             {
                 reasons.Add("Arco en zona límite: revisar el examen clínico antes de imprimir (los defaults neutros se mantienen).");

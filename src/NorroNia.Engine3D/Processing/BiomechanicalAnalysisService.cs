@@ -86,11 +86,11 @@ public class BiomechanicalAnalysisService
         {
             result.ArchMorphology += " (Baseline Pediátrico)";
         }
-        else if (foot.ArchIndex > 0.28)
+        else if (foot.ArchIndex > FootMeasurements.ClearlyLowArch)
         {
             conditions |= isChild ? FootCondition.PediatricFlatFoot : FootCondition.FlatFoot;
         }
-        else if (foot.ArchIndex is > 0 and < 0.19)
+        else if (foot.ArchIndex is > 0 and < FootMeasurements.ClearlyHighArch)
         {
             conditions |= FootCondition.CavusFoot;
         }
