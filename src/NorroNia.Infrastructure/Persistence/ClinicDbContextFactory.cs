@@ -26,13 +26,13 @@ public static class ClinicDbContextFactory
     }
 
     public static string DatabasePath => Path.Combine(_storageRoot, "clinic.db");
-    /// <summary>Clave SQLCipher real, para SqlConnection u otras conexiones que NO pasen por Create().</summary>
+    /// <summary>Clave de cifrado real, para SqliteConnection u otras conexiones que NO pasen por Create().</summary>
     public static string Key => _key;
 
     private static string ConnectionString(string path, string? key)
         => new SqliteConnectionStringBuilder { DataSource = path, Password = key ?? "" }.ToString();
 
-    /// <summary>Una cabecera SQLite3 plana es visible, una base cifrada con SQLCipher no.</summary>
+    /// <summary>Una cabecera SQLite3 plana es visible, una base cifrada no.</summary>
     public static bool IsPlainSqlite(string path)
     {
         if (!File.Exists(path) || new FileInfo(path).Length < 16) return false;
@@ -43,7 +43,7 @@ public static class ClinicDbContextFactory
     }
 
     /// <summary>
-    /// Migra una base de datos existente, de una versión anterior sin cifrar, a una cifrada con SQLCipher.
+    /// Migra una base de datos existente, de una versión anterior sin cifrar, a una cifrada.
     /// Se crea la copia cifrada, se comprueba y se sustituye la original. Si algo falla antes de la
     /// sustitución, la base original intacta sigue en su sitio.
     /// </summary>
